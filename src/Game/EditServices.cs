@@ -123,7 +123,7 @@ namespace PummelPartyMcp.Game
             s.EditorOpen = true;
             s.IsLoading = ed.IsLoading;
             EditorState state = ed.State;
-            s.IsEditing = state == EditorState.Editing;
+            s.IsEditing = state == EditorState.EditMode;
             s.StateName = state.ToString();
             PummelMod cur = ed.CurrentMod;
             if (cur != null)

@@ -18,7 +18,7 @@ namespace PummelPartyMcp.Game
             // Called only for its checks; it throws when no mod is open or the mod is still
             // loading.
             EditorAccess.RequireLoadedMod(ed);
-            if (ed.State != EditorState.Editing)
+            if (ed.State != EditorState.EditMode)
                 throw new RpcException("INVALID_STATE",
                     "a playtest is running (editor state " + ed.State + "): the scene-view camera is only available in edit " +
                     "mode; omit 'camera' to capture the current view, or stop_playtest first");

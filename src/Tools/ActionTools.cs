@@ -260,7 +260,7 @@ namespace PummelPartyMcp.Tools
                 info["trigger"] = Entry(conv, resolved);
             info["actionTypes"] = types;
             // playMode is present only outside edit mode. Its absence means the editor is editing.
-            if (editor.State != EditorState.Editing) info["playMode"] = true;
+            if (editor.State != EditorState.EditMode) info["playMode"] = true;
             return info;
         }
 
@@ -297,7 +297,7 @@ namespace PummelPartyMcp.Tools
                 if (why != null) types[types.Count - 1]["reason"] = why;
             }
             var info = new JObject { ["modType"] = modType, ["triggerTypes"] = types };
-            if (editor.State != EditorState.Editing) info["playMode"] = true;
+            if (editor.State != EditorState.EditMode) info["playMode"] = true;
             return info;
         }
     }

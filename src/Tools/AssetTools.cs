@@ -70,7 +70,7 @@ namespace PummelPartyMcp.Tools
 
             var result = AssetListing.Query(rows, typeFilter, search, limit, offset, locFilter);
             // The result is flagged whenever the editor is not in its Main state.
-            if (editor.State != EditorState.Main) result["playMode"] = true;
+            if (editor.State != EditorState.EditMode) result["playMode"] = true;
             return result;
         }
 

@@ -103,7 +103,7 @@ namespace PummelPartyMcp.Tools
         // a playtest runs); say so rather than let callers trust the running game's objects
         private static void MarkPlayMode(EditorSystem ed, JObject result)
         {
-            if (ed.State != EditorState.NONE)
+            if (ed.State != EditorState.EditMode)
             {
                 result["playMode"] = true;
                 result["playModeNote"] = "a playtest is running: this is the edit-time scene (unchanged, hidden while playing), not the running copy";

@@ -235,7 +235,7 @@ namespace PummelPartyMcp.Tools
                 log.Info(string.Format(
                     "start_playtest: entering play mode for '{0}' ({1}, aiOnly {2}); the editor saves the mod now",
                     modName, PlaytestOptions.Labels[playerChoice], aiOnly));
-                ed.SetEditorState(EditorState.EnteringPlayMode);
+                ed.SetEditorState(EditorState.EnterPlayMode);
                 if (ed.State == EditorState.EditMode)
                 {
                     // The editor stayed in edit mode, so the start will not be reported: retract the mark.

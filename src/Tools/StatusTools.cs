@@ -109,7 +109,7 @@ namespace PummelPartyMcp.Tools
             result["editorState"] = state.ToString();
             result["isLoading"] = editor.IsLoading;
             // Any state other than EDIT_MODE counts as play mode.
-            result["playMode"] = state != EditorState.EDIT_MODE;
+            result["playMode"] = state != EditorState.EditMode;
             result["playtest"] = PlaytestTools.StatusJson(editor, s_services);
             var mod = editor.CurrentMod;
             if (mod != null)
