@@ -185,8 +185,8 @@ namespace PummelPartyMcp
                 // an editor that seems gone while a session is active (or failed)
                 // is confirmed with a fresh scan before it counts as closed
                 if (!present && m_lifecycle.SeenEditor
-                    && (m_lifecycle.State == LifecycleState.Active
-                        || m_lifecycle.State == LifecycleState.Failed))
+                    && (m_lifecycle.State == LifecycleState.Armed
+                        || m_lifecycle.State == LifecycleState.ArmedToolsOff))
                 {
                     present = EditorPresent(fresh: true);
                 }
@@ -206,7 +206,7 @@ namespace PummelPartyMcp
             if (action == LifecycleAction.BeginDisarm)
                 BeginDisarm();
 
-            // Pump keeps running while Disarming and Failed, not only while Active. The job in
+            // Pump keeps running while Disarming and ArmedToolsOff, not only while Armed. The job in
             // progress and the poller watchers need frames to finish, and WorkIdle only turns true
             // once they have.
             if (m_lifecycle.State != LifecycleState.Dormant)
@@ -383,9 +383,9 @@ namespace PummelPartyMcp
                     serverStarted = false;
                 }
 
-                // The mapping is: incomplete block gives Diagnostics; a complete block with an
-                // unreadable Instance gives Blocked; both fine gives Open.
-                m_access = blockStatus.Complete ? (editorReadable ? ToolAccess.Open : ToolAccess.Blocked) : ToolAccess.Diagnostics;
+                // The mapping is: incomplete block gives BlockIncomplete; a complete block with an
+                // unreadable Instance gives EditorUnreadable; both fine gives Enabled.
+                m_access = blockStatus.Complete ? (editorReadable ? ToolAccess.Enabled : ToolAccess.EditorUnreadable) : ToolAccess.BlockIncomplete;
                 // A fresh presence check goes to the lifecycle, so an editor that closed during
                 // Arm is noticed at once.
                 m_lifecycle.Armed(serverStarted, EditorPresent(fresh: true), Now, DateTime.UtcNow);
@@ -465,7 +465,7 @@ namespace PummelPartyMcp
             try
             {
                 // A failure inside recovery stops the remaining recoveries but never the arm.
-                foreach (var line in ImportJournal.RecoverAll(SysPath.Combine(UPath.persistentDataPath, "WorkshopMods")))
+                foreach (var line in ImportJournal.RecoverAll(EditorSystem.ModFolder))
                     Logger.LogWarning("import recovery: " + line);
             }
             catch (Exception e) { Logger.LogWarning("import recovery skipped: " + e.Message); }

@@ -77,7 +77,7 @@ namespace PummelPartyMcp.Core
         /// <summary>
         /// Lifecycle: entering play mode starts a playtest (events reset,
         /// playtest_started, objects_seeded); leaving it emits playtest_ended.
-        /// Entering edit mode (entry or exit) discards any unrecorded leftover.
+        /// The events stay (also back in edit mode) until the next playtest starts.
         /// Called from the HOST thread on every edit-mode observation.
         /// </summary>
         public void OnState(PlayState state, DateTime nowUtc)
@@ -85,10 +85,10 @@ namespace PummelPartyMcp.Core
             // Repeating the current state is a no-op, so each transition emits at most once.
             if (state == m_state) return;
             PlayState prev = m_state;
-            // BeginPlaytest runs on any move into Editing, and on any move to a known state out of
-            // Editing or Closed. It runs before m_state changes and before playtest_started is
-            // added, so playtest_started is the first event of the fresh buffer.
-            if (state == PlayState.Editing || (state != PlayState.Unknown && (prev == PlayState.Editing || prev == PlayState.Closed)))
+            // BeginPlaytest runs on any move to a known non-editing state out of Editing or Closed,
+            // i.e. when a playtest starts. It runs before m_state changes and before
+            // playtest_started is added, so playtest_started is the first event of the fresh buffer.
+            if (state != PlayState.Editing && state != PlayState.Unknown && (prev == PlayState.Editing || prev == PlayState.Closed))
                 BeginPlaytest();
             m_state = state;
             // m_playModeSince is cleared only by BeginPlaytest, so leaving and re-entering play
@@ -102,7 +102,7 @@ namespace PummelPartyMcp.Core
                 Add("playtest_ended", nowUtc, -1, null, new JObject { ["playSeconds"] = PlaySeconds(nowUtc) });
         }
 
-        /// <summary>Enter edit mode: discard the previous playtest buffer, bump the ordinal.</summary>
+        /// <summary>A playtest starts: discard the previous playtest buffer, bump the ordinal.</summary>
         private void BeginPlaytest()
         {
             m_buffer.Clear();

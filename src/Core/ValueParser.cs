@@ -529,7 +529,7 @@ namespace PummelPartyMcp.Core
                     OutTangent = key["outTangent"] == null ? 0f : Float(key["outTangent"], kp + ".outTangent"),
                 });
             }
-            // Absent wrap modes are left unset on the PCurve.
+            // Absent wrap modes keep the PCurve default (ClampForever).
             if (obj["preWrapMode"] != null)
                 curve.PreWrapMode = Choice(obj["preWrapMode"], s_wrapModes, path + ".preWrapMode", "wrap mode");
             if (obj["postWrapMode"] != null)

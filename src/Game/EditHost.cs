@@ -13,7 +13,7 @@ namespace PummelPartyMcp.Game
         private readonly PummelPrefab m_prefab;
         public GameObject Target;
 
-        public EditHost(EditorSystem ed, GameObject target)
+        public EditHost(EditorSystem ed, GameObject target = null)
         {
             m_ed = ed;
             // Mod and prefab are captured here; Validate compares the live editor against them.

@@ -576,7 +576,8 @@ namespace PummelPartyMcp.Game
                 max = range.max;
             }
 
-            return true;
+            // Without the attribute the declared limits apply.
+            return range != null;
         }
 
         private static string ListTypeHint(string assetType)
@@ -595,7 +596,7 @@ namespace PummelPartyMcp.Game
             // Only AudioClip and Texture2D fields can be written. The wanted type comes from the
             // first entry of AssetTypes.
             Type wanted = f.AssetTypes != null && f.AssetTypes.Length > 0 && f.AssetTypes[0] == "AudioClip" ? typeof(AudioClip)
-                : f.AssetTypes != null && f.AssetTypes[0] == "Texture2D" ? typeof(Texture2D)
+                : f.AssetTypes != null && f.AssetTypes.Length > 0 && f.AssetTypes[0] == "Texture2D" ? typeof(Texture2D)
                 : null;
             if (wanted == null)
             {

@@ -133,7 +133,7 @@ namespace PummelPartyMcp.Safety
             }
             // A false return from the prefix skips the original method.
             var prefix = new HarmonyMethod(isVoid ? s_prefixVoid : s_prefixResult) { priority = 0 };
-            harmony.Patch(method, prefix: prefix, postfix: null, transpiler: null, finalizer: null, ilmanipulator: null);
+            harmony.Patch(method, prefix: prefix, postfix: null, transpiler: null, finalizer: null);
             // A patch that returned without registering the prefix counts as a failure, so the
             // block is not reported complete.
             if (!HasBlockingPrefix(method, harmony.Id))

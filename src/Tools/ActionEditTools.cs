@@ -24,7 +24,7 @@ namespace PummelPartyMcp.Tools
 
         public static void Register(ToolRegistry registry, EditServices services)
         {
-            registry.Register(ToolDefinition.Write("add_action", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("add_action", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => {
                     var a = ParseActionArgs(ctx, false);
                     a.Type = ctx.GetString("type", true);
@@ -34,12 +34,12 @@ namespace PummelPartyMcp.Tools
                 inv => AddAction(inv, services),
                 EditCommon.EditTimeout));
 
-            registry.Register(ToolDefinition.Write("remove_action", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("remove_action", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => ParseActionArgs(ctx, needIndex: true, allowValues: false),
                 inv => RemoveAction(inv, services),
                 EditCommon.EditTimeout));
 
-            registry.Register(ToolDefinition.Write("move_action", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("move_action", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => {
                     var a = ParseActionArgs(ctx, needIndex: true, allowValues: false);
                     // The bounds check against the list length comes later, when the trigger is
@@ -50,7 +50,7 @@ namespace PummelPartyMcp.Tools
                 inv => MoveAction(inv, services),
                 EditCommon.EditTimeout));
 
-            registry.Register(ToolDefinition.Write("set_action", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("set_action", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => {
                     var a = ParseActionArgs(ctx, needIndex: true);
                     // An empty 'parameters' object counts as no change, so one of the other two
@@ -65,7 +65,7 @@ namespace PummelPartyMcp.Tools
                 inv => SetAction(inv, services),
                 EditCommon.EditTimeout));
 
-            registry.Register(ToolDefinition.Write("add_trigger", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("add_trigger", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => {
                     // A new trigger has no address yet, so address keys are refused; it is placed
                     // by object guid and optional component.
@@ -82,7 +82,7 @@ namespace PummelPartyMcp.Tools
                 inv => AddTrigger(inv, services),
                 EditCommon.EditTimeout));
 
-            registry.Register(ToolDefinition.Write("remove_trigger", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("remove_trigger", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => {
                     var a = new TriggerArgs { Address = TriggerAddress.Parse(ctx.Params, EditorAccess.NormalizeGuid, requireTrigger: true) };
                     // Only these keys are refused; any other extra key is not checked.
@@ -92,7 +92,7 @@ namespace PummelPartyMcp.Tools
                 inv => RemoveTrigger(inv, services),
                 EditCommon.EditTimeout));
 
-            registry.Register(ToolDefinition.Write("set_trigger", WriteGuard.OpenMod(dry: false),
+            registry.Register(ToolDefinition.Write("set_trigger", WriteGuard.OpenMod(false),
                 (ToolContext ctx) => {
                     var a = new TriggerArgs
                     {
@@ -203,8 +203,8 @@ namespace PummelPartyMcp.Tools
             var ed = EditorAccess.RequireEditor();
             EditContext.RequireEditReady(ed);
             var mod = ed.CurrentMod;
-            // 'nested: true' lets the address follow a path into triggers held inside actions.
-            ResolvedTrigger r = ActionModel.Resolve(ed, mod, address, nested: true);
+            // 'forWrite: true' requires the object to be editable in the current editing context.
+            ResolvedTrigger r = ActionModel.Resolve(ed, mod, address, forWrite: true);
             if (r.NotEditable != null)
                 throw RpcException.InvalidParams("'" + address.Describe() + "': " + r.NotEditable);
             return new Ctx { Ed = ed, Mod = mod, First = r };
@@ -213,7 +213,7 @@ namespace PummelPartyMcp.Tools
         /// <summary>The trigger again, resolved at the time of the write.</summary>
         private static ResolvedTrigger Fresh(Ctx c)
         {
-            ResolvedTrigger r = ActionModel.Resolve(c.Ed, c.Mod, c.First.Address, nested: true);
+            ResolvedTrigger r = ActionModel.Resolve(c.Ed, c.Mod, c.First.Address, forWrite: true);
             if (r.NotEditable != null)
                 throw RpcException.InvalidParams("'" + r.Name + "': " + r.NotEditable + "; nothing was changed");
             return r;
@@ -234,7 +234,7 @@ namespace PummelPartyMcp.Tools
                 // Re-resolve at write time because the editor can change between the call and this
                 // callback; Fresh refuses before any write.
                 ResolvedTrigger r = Fresh(c);
-                var nullConv = new ValueConverter(c.Mod, resolveNames: false, maxDepth: 12);
+                var nullConv = new ValueConverter(c.Mod, false, 12);
                 // Player-settings triggers have no scene object for the snapshot to cover, so
                 // their JSON form is captured before the write and compared afterwards.
                 JToken playerBefore = settings ? nullConv.Trigger(r.Trigger, 0) : null;
@@ -242,12 +242,12 @@ namespace PummelPartyMcp.Tools
                 Func<JObject> build = apply(r);
                 // model-only writes (player settings) are not covered by the snapshot: they report changed when the trigger's value changed
                 bool changed = settings
-                    ? !JToken.DeepEquals(playerBefore, new ValueConverter(c.Mod, resolveNames: false, maxDepth: 12).Trigger(r.Trigger, 0))
+                    ? !JToken.DeepEquals(playerBefore, new ValueConverter(c.Mod, false, 12).Trigger(r.Trigger, 0))
                     : EditCommon.SnapshotChanged(host);
                 services.MarkEditIfChanged(c.Mod, what, changed);
                 return new EditOutcome {
                     Changed = changed,
-                    Then = settings ? PostEditWait.None : PostEditWait.Branch,
+                    Then = settings ? PostEditWait.None : PostEditWait.AwaitPush,
                     BuildResult = report => {
                         // Runs after the edit report exists, so the result describes the state
                         // after the wait.
@@ -404,7 +404,9 @@ namespace PummelPartyMcp.Tools
                     // resolve to a registered component; the first failure names its targets[i]
                     // position and nothing is written.
                     var r = (PRef)ValueParser.Parse(arr[i], ValueTypeDesc.Reference(elementType.Name), "targets[" + i + "]");
-                    comps[i] = (Component)ActionParams.ResolveRegistered(r.Guid, elementType, refs, "targets[" + i + "]");
+                    object target = ActionParams.ResolveRegistered(r.Guid, elementType, refs, "targets[" + i + "]");
+                    // Targets are stored as components: a GameObject target is kept as its Transform.
+                    comps[i] = target is GameObject go ? go.transform : (Component)target;
                 }
                 plan.Targets = comps;
             }
@@ -426,7 +428,7 @@ namespace PummelPartyMcp.Tools
 
         private static JObject ActionJson(PummelMod mod, ModAction action, int index)
         {
-            var conv = new ValueConverter(mod, resolveNames: false, maxDepth: 12);
+            var conv = new ValueConverter(mod, false, 12);
             return (JObject)conv.Action(action, index, 0);
         }
 
@@ -471,9 +473,7 @@ namespace PummelPartyMcp.Tools
                 if (append)
                 {
                     // Appending grows the array by one and puts the new action in the last slot.
-                    ModAction[] next = (ModAction[])ActionsOf(r).AddElement(typeof(ModAction));
-                    next.SetValue(action, next.Length - 1);
-                    r.Trigger.Actions = next;
+                    r.Trigger.Actions = ActionListOps.Insert(ActionsOf(r), count, action);
                 }
                 else
                 {
@@ -509,7 +509,7 @@ namespace PummelPartyMcp.Tools
                 // The index must still hold the same object as at call time; otherwise it would
                 // now point at a different action.
                 RequireSameAction(r, index, target);
-                r.Trigger.Actions = (ModAction[])ActionsOf(r).DeleteElement(index, typeof(ModAction));
+                r.Trigger.Actions = ActionListOps.RemoveAt(ActionsOf(r), index);
                 return () => {
                     JObject res = AddressJson(r);
                     res["index"] = index;
@@ -706,8 +706,8 @@ namespace PummelPartyMcp.Tools
                     BuildResult = report => {
                         // Resolved again after the wait, as a direct Logic trigger without a
                         // nested path, so the result shows the trigger as it ended up.
-                        ResolvedTrigger r = ActionModel.Resolve(ed, mod, address, nested: false);
-                        JObject res = ActionTools.Entry(new ValueConverter(mod, resolveNames: false, maxDepth: 12), r);
+                        ResolvedTrigger r = ActionModel.Resolve(ed, mod, address, forWrite: false);
+                        JObject res = ActionTools.Entry(new ValueConverter(mod, false, 12), r);
                         res["guid"] = args.Guid;
                         res["clamped"] = new JArray(plan.Clamped);
                         return EditCommon.WithEditFields(res, ed, report, EditCommon.Undoable(report));
@@ -805,7 +805,7 @@ namespace PummelPartyMcp.Tools
                     ApplyInModel(plan, services, c, "set_trigger", null);
                 }
                 return () => {
-                    JObject res = ActionTools.Entry(new ValueConverter(c.Mod, resolveNames: false, maxDepth: 12), r);
+                    JObject res = ActionTools.Entry(new ValueConverter(c.Mod, false, 12), r);
                     if (!r.Address.IsPlayerSettings)
                         res["guid"] = r.Address.Guid;
                     if (typeChange)

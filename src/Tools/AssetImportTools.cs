@@ -686,6 +686,9 @@ namespace PummelPartyMcp.Tools
                     ? "materials have no import settings; use set_material"
                     : k + " assets have no import settings in the editor (only textures and props do)");
             }
+            // A prop without a mesh asset (get_asset reads it as missing) has no settings to read or write.
+            if (asset is PummelProp noMesh && noMesh.MeshAsset == null)
+                throw new RpcException("INVALID_STATE", "the prop '" + asset.name + "' has no mesh asset; its import settings cannot be read or changed");
             // Re-importing a missing file would drop the asset, so the call stops here before
             // Commit.
             if (!File.Exists(asset.filePath))

@@ -31,7 +31,7 @@ namespace PummelPartyMcp.Tools
                 services.Poller.Add(pipeline.Tick);
         }
 
-        public static string Guid(ToolContext ctx, string name, bool required)
+        public static string Guid(ToolContext ctx, string name, bool required = true)
         {
             string value = ctx.GetString(name, required);
             // Normalization only runs on a supplied string, so an absent optional guid stays null.

@@ -296,7 +296,7 @@ namespace PummelPartyMcp.Tools
             RefuseIfBrokenModList(manager);
 
             string assets = AssetAccess.AssetsFolderOf(pm);
-            AssetAccess.RequireModSavable(pm, requireTestModName: true, actionDescription: "save_mod");
+            AssetAccess.RequireModSavable(pm, includePreview: false, purpose: "save_mod");
 
             // Prepare the prefab file checks before the save.
             var jobs = new List<PrefabFileJob>();

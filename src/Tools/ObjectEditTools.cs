@@ -191,7 +191,7 @@ namespace PummelPartyMcp.Tools
             // Enum.Parse throws when the kind's ObjectType names no member of ObjectType.
             var objectType = (ObjectType)Enum.Parse(typeof(ObjectType), a.Kind.ObjectType);
             var host = new EditHost(ed);
-            EditCommon.Run(services, inv, host, markChanges: false, () =>
+            EditCommon.Run(services, inv, host, selectFirst: false, () =>
             {
                 CreatePlacement placement = CheckPlacement();
                 Transform dropParent = placement == CreatePlacement.ViaCreationRoot
@@ -228,7 +228,7 @@ namespace PummelPartyMcp.Tools
                         mt.SetParent(parent, worldPositionStays: false);
                         // An unnamed empty object gets a fresh name that does not collide
                         // with its new siblings (explicit names win).
-                        if (a.Name == null && objectType == ObjectType.Transform)
+                        if (a.Name == null && objectType == ObjectType.Empty)
                             go.name = CreationRules.EmptyObjectName(ChildList(parent).Select(c => c.name));
                     }
                     host.Target = go;
@@ -361,7 +361,7 @@ namespace PummelPartyMcp.Tools
             PummelMod mod = ed.CurrentMod;
             ModTransform target = EditContext.RequireEditable(ed, guid, "object");
             var host = new EditHost(ed, target.gameObject);
-            EditCommon.Run(services, inv, host, markChanges: true, () =>
+            EditCommon.Run(services, inv, host, selectFirst: true, () =>
             {
                 // The editor's duplicate pushes its own undo event; verify it did.
                 EditorUndo undo = UndoAccess.CurrentForWrite(ed);
@@ -456,7 +456,7 @@ namespace PummelPartyMcp.Tools
             // The name is captured now, because the object is gone when the result is built.
             string removedName = target.name;
             var host = new EditHost(ed, target.gameObject);
-            EditCommon.Run(services, inv, host, markChanges: true, () =>
+            EditCommon.Run(services, inv, host, selectFirst: true, () =>
             {
                 // The count is taken before the delete; subtrees that hide their children count
                 // only their root.
@@ -542,7 +542,7 @@ namespace PummelPartyMcp.Tools
                     string.Format("'siblingIndex' must be between 0 and {0} for this parent", siblings));
 
             var host = new EditHost(ed, target.gameObject);
-            EditCommon.Run(services, inv, host, markChanges: true, () =>
+            EditCommon.Run(services, inv, host, selectFirst: true, () =>
             {
                 Transform t = target.transform;
                 // When the object is already at the requested spot, no undo event is pushed and
@@ -591,7 +591,7 @@ namespace PummelPartyMcp.Tools
             PummelMod mod = ed.CurrentMod;
             ModTransform target = EditContext.RequireEditable(ed, a.Guid, "object");
             var host = new EditHost(ed, target.gameObject);
-            EditCommon.Run(services, inv, host, markChanges: true, () =>
+            EditCommon.Run(services, inv, host, selectFirst: true, () =>
             {
                 GameObject go = target.gameObject;
                 // The state is observed before the change, so SnapshotChanged can tell whether
@@ -628,7 +628,7 @@ namespace PummelPartyMcp.Tools
             PummelMod mod = ed.CurrentMod;
             ModTransform target = EditContext.RequireEditable(ed, a.Guid, "object");
             var host = new EditHost(ed, target.gameObject);
-            EditCommon.Run(services, inv, host, markChanges: true, () =>
+            EditCommon.Run(services, inv, host, selectFirst: true, () =>
             {
                 services.Observe();
                 ApplyTransform(target, a.Values);
@@ -640,7 +640,7 @@ namespace PummelPartyMcp.Tools
                     Then = PostEditWait.AwaitPush,
                     BuildResult = report =>
                     {
-                        var converter = new ValueConverter(mod, numbersInJson: true);
+                        var converter = new ValueConverter(mod, true);
                         // Values are read back after the edit, so any clamping by the editor shows
                         // up in both applied and clamped.
                         var current = new[] { target.position, target.rotation, target.scale };

@@ -234,7 +234,7 @@ namespace PummelPartyMcp.Tools
                     prefab.Rename(plan.Name);
                     outcome = RenameGuard.After(snap, prefab.filePath, EditorPopupManager.CurrentPopup != null);
                 }
-                catch (RpcException ex)
+                catch (Exception ex)
                 {
                     outcome = new RenameResult { Problem = ex.Message };
                 }

@@ -166,9 +166,9 @@ namespace PummelPartyMcp.Tools
                 ["usesHierarchy"] = mod.UsesHierarchy,
                 ["usesLighting"] = mod.UsesLighting,
                 ["usesPostProcessing"] = mod.UsesPostProcessing,
-                ["metadata"] = metadata != null ? values.SerializedFields(metadata) : (JToken)JValue.CreateNull(),
+                ["metadata"] = metadata != null ? values.SerializedFields(metadata, 0, null) : (JToken)JValue.CreateNull(),
                 ["settingsClass"] = settings?.GetType().Name,
-                ["settings"] = settings != null ? values.SerializedFields(settings) : (JToken)JValue.CreateNull(),
+                ["settings"] = settings != null ? values.SerializedFields(settings, 0, null) : (JToken)JValue.CreateNull(),
                 ["lightingPreset"] = metadata != null ? mod.GetSelectedLightingPreset() : null,
                 ["postProcessingPreset"] = metadata != null ? mod.GetSelectedPostProcessingPreset() : null,
                 ["settingsDetail"] =
