@@ -53,7 +53,8 @@ public class ActionTests
         JToken added = h.Ok("add_trigger", new { guid = brain, type = "Start" });
         Assert.Equal("Triggers[0]", (string)added["triggerName"]);
         Assert.True((bool)added["undoable"]);
-        h.Ok("add_action", new { guid = brain, trigger = "Triggers[0]", type = "ShowMessage", parameters = new { message = "hi" } });
+        JToken first = h.Ok("add_action", new { guid = brain, trigger = "Triggers[0]", type = "ShowMessage", parameters = new { message = "hi" } });
+        Assert.Equal((int)added["undoStackLength"] + 1, (int)first["undoStackLength"]);
         JToken second = h.Ok("add_action", new { guid = brain, trigger = "Triggers[0]", type = "Set Active" });
         Assert.Equal(1, (int)second["index"]);
         Assert.NotNull(second["warnings"]);
@@ -103,6 +104,13 @@ public class ActionTests
         Assert.Equal("Logic: On Timer", (string)entry["callSite"]["label"]);
         Assert.Equal("RandomBetweenTwoValues", (string)entry["actions"][0]["parameters"]["m_seconds"]["valueType"]);
         Assert.Equal("NOT_FOUND", h.Fail("get_action_graph", new { guid = brain, component = "Trigger" }));
+
+        // A Trigger component's action lists are shown only while their switch is on.
+        string zone = (string)h.Ok("create_object", new { kind = "trigger" })["guid"];
+        JToken enter = h.Ok("get_action_graph", new { guid = zone }).First(e => (string)e["triggerName"] == "OnEnterActions");
+        Assert.False((bool)enter["editable"]);
+        Assert.Contains("TriggerOnEnter", (string)enter["reason"]);
+        Assert.Equal("INVALID_PARAMS", h.Fail("add_action", new { guid = zone, trigger = "OnEnterActions", type = "Wait" }));
 
         JToken added = h.Ok("add_action", new { scope = "playerSettings", trigger = "tickTrigger", type = "AddScore" });
         Assert.False((bool)added["undoable"]);

@@ -213,10 +213,12 @@ public class ModTests
         h.OpenTestMod("MCP_Save");
         var texture = new PummelTexture { name = "stray", filePath = Path.Combine(h.DataDir, "stray.png") };
         EditorSystem.Instance.CurrentMod.Assets.assets.Add(texture);
-        Assert.Equal("INVALID_STATE", h.Fail("save_mod"));
+        JToken error = h.Call("save_mod")["error"];
+        Assert.Equal("INVALID_STATE", (string)error["code"]);
+        Assert.Contains("outside the mod folder", (string)error["message"]);
 
         texture.filePath = null;
-        Assert.Equal("INVALID_STATE", h.Fail("save_mod"));
+        Assert.Contains("has no file path", (string)h.Call("save_mod")["error"]["message"]);
         Assert.False(File.Exists(Path.Combine(h.DataDir, "stray.png.pmeta")));
     }
 }

@@ -27,6 +27,9 @@ public class PlaytestTests
         return started;
     }
 
+    private static int Saves(TestHost h)
+        => h.Ok("get_log", new { max = 500 })["entries"].Count(e => (string)e["message"] == "Saved mod '" + (string)h.Ok("get_status")["modName"] + "'");
+
     // ---- jobs, through the plug-in in the stand-in host
 
     [Fact]
@@ -60,11 +63,12 @@ public class PlaytestTests
         Assert.Contains("close_prefab", (string)h.Call("start_playtest")["error"]["message"]);
         h.Ok("close_prefab");
 
+        int saves = Saves(h);
         JToken started = h.Ok("start_playtest", new { players = "3v3" });
         Assert.True((bool)started["playing"]);
         Assert.Equal("PlayMode", (string)started["state"]);
         Assert.Equal(6, (int)started["playerCount"]);
-        Assert.Contains("Saved mod 'MCP_PlayStart'", h.Log);
+        Assert.Equal(saves + 1, Saves(h));
         Assert.Equal("INVALID_PARAMS", h.Fail("start_playtest", new { players = 9 }));
         Assert.Equal("INVALID_STATE", h.Fail("create_object", new { kind = "cube" }));
     }
@@ -105,6 +109,7 @@ public class PlaytestTests
         Assert.Contains(entries, e => (string)e["type"] == "action_executed" && (string)e["action"] == "SetObjectActive");
         Assert.Contains(entries, e => (string)e["type"] == "trigger_fired" && (string)e["trigger"] == "playerSettings.tickTrigger");
         Assert.Contains(entries, e => (string)e["type"] == "score_changed");
+        Assert.Contains(entries, e => (string)e["type"] == "round_started");
 
         long last = (long)entries.Last()["id"];
         Assert.Empty((JArray)h.Ok("get_playtest_events", new { sinceId = last })["entries"]);

@@ -108,7 +108,7 @@ public class SettingsTests
                 triedSwitch = true;
             }
         }
-        JObject reply = JObject.Parse(send.Result.Content.ReadAsStringAsync().Result);
+        JObject reply = Reply(send);
         Assert.True((bool)reply["ok"], reply.ToString());
         Assert.True(triedSwitch);
         Assert.Same(mod, ed.CurrentMod);
@@ -123,6 +123,9 @@ public class SettingsTests
         Assert.Equal((string)asset["guid"], mod.GetPreviewImageGuid().ToString());
         Assert.False(ModSwitchGuard.IsHolding);
     }
+
+    private static JObject Reply(System.Threading.Tasks.Task<HttpResponseMessage> send) =>
+        JObject.Parse(send.GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult());
 
     // ---- the settings engine's rules, against a fake state
 
@@ -236,7 +239,7 @@ public class SettingsTests
             Assert.NotNull(SettingsRules.Find(type, "screenEffects").Find("preset"));
         }
         List<string> missing = RequiredMembers.ResolveAll(typeof(EditorSystem).Assembly);
-        Assert.Empty(missing.Where(m => m.Contains("settings")));
+        Assert.DoesNotContain(missing, m => m.Contains("settings"));
     }
 
     [Theory]

@@ -69,7 +69,7 @@ namespace PummelPartyMcp.Tools
             }
 
             var result = AssetListing.Query(rows, typeFilter, search, limit, offset, locFilter);
-            // The result is flagged whenever the editor is not in its Main state.
+            // The result is flagged whenever the editor is not in edit mode.
             if (editor.State != EditorState.EditMode) result["playMode"] = true;
             return result;
         }

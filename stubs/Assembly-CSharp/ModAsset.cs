@@ -162,27 +162,3 @@ public partial class ModAssetExternal : ModAsset
         m_unityObject = null;
     }
 }
-
-public partial class PummelTexture : ModAssetExternal
-{
-}
-
-public partial class PummelMesh : ModAssetExternal
-{
-}
-
-public partial class PummelProp : ModAssetExternal
-{
-}
-
-public partial class PummelAudioClip : ModAssetExternal
-{
-}
-
-public partial class PummelMaterial : ModAssetExternal
-{
-}
-
-public partial class PummelVisualScript : ModAssetExternal
-{
-}

@@ -88,7 +88,6 @@ public partial class EditorAvailableMod
         ModName = modName;
         ModFolderName = modFolderName;
         ModType = modType;
-        LastModified = lastModified;
     }
 
     public string ModName { get; private set; }
@@ -96,8 +95,6 @@ public partial class EditorAvailableMod
     public string ModFolderName { get; private set; }
 
     public PummelModType ModType { get; private set; }
-
-    public DateTime LastModified { get; private set; }
 }
 
 public partial class EditorAvailableModManager
@@ -115,7 +112,7 @@ public partial class EditorAvailableModManager
     }
 
     /// <summary>Lists every folder under <paramref name="modFolder"/> that holds a readable Data/Meta.json.</summary>
-    public void Refresh(string modFolder)
+    internal void Refresh(string modFolder)
     {
         m_availableMods.Clear();
         if (!Directory.Exists(modFolder)) return;

@@ -97,9 +97,9 @@ public partial class SimpleModPlayer : CharacterBase, IEventReceiver
             case HealthOperation.Multiply: result = CurHealth * value; break;
             default: result = value == 0 ? CurHealth : CurHealth / value; break;
         }
-        int max = UsingHealth ? MaxHealth : 1;
-        CurHealth = Mathf.Clamp(result, 0, max);
-        if (result < CurHealth || op == HealthOperation.Subtract) LastSourceOfPlayerDamage = source;
+        int before = CurHealth;
+        CurHealth = Mathf.Clamp(result, 0, UsingHealth ? MaxHealth : 1);
+        if (CurHealth < before && source != null) LastSourceOfPlayerDamage = source;
         if (CurHealth <= 0) Kill(source);
     }
 

@@ -10,7 +10,7 @@ public partial class EditorPopup
 {
     private readonly string m_title;
 
-    public EditorPopup(string title)
+    protected EditorPopup(string title)
     {
         m_title = title;
     }

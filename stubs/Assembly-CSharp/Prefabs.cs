@@ -42,35 +42,32 @@ public partial class PummelPrefab : ModAssetExternal
     }
 
     /// <summary>
-    /// Builds the root object from the .pfab: its name and active flag from the file's start (PMH header,
-    /// root name, active flag), under the prefabs root.
+    /// Builds the root object from the .pfab under the prefabs root. A file that cannot be read leaves the prefab
+    /// without an object, and it is not saved over.
     /// </summary>
     internal void LoadObject(Transform prefabsRoot)
     {
-        string rootName;
-        bool active;
+        int before = prefabsRoot.childCount;
         try
         {
             using (var reader = new BinaryReader(File.OpenRead(filePath), Encoding.UTF8))
             {
-                if (reader.ReadString() != ModHierarchySerializer.Identifier)
-                {
-                    throw new InvalidDataException("no PMH header");
-                }
-                reader.ReadUInt16();
-                reader.ReadUInt16();
-                rootName = reader.ReadString();
-                active = reader.ReadBoolean();
+                PrefabObject = ModHierarchySerializer.LoadTransform(reader, prefabsRoot);
             }
         }
         catch (Exception e)
         {
             Debug.LogError("Could not load the prefab '" + filePath + "': " + e.Message);
+            for (int i = prefabsRoot.childCount - 1; i >= before; i--)
+            {
+                UnityEngine.Object.Destroy(prefabsRoot.GetChild(i).gameObject);
+            }
+            PrefabObject = null;
+            HideAndDontSave = true;
             return;
         }
-        PrefabObject = NewRoot(rootName, prefabsRoot);
-        PrefabObject.SetActive(active);
-        isEnabled = active;
+        PrefabObject.AddComponent<ModPrefab>().targetPrefab = this;
+        isEnabled = PrefabObject.activeSelf;
     }
 
     /// <summary>A prefab root object: a mod object marked with ModPrefab, at the origin.</summary>

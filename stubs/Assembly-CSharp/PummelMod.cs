@@ -19,7 +19,7 @@ public partial class PummelMod
         get { return m_modType; }
     }
 
-    public bool IsLoaded { get; set; }
+    public bool IsLoaded { get; internal set; }
 
     public virtual bool UsesHierarchy
     {
@@ -36,17 +36,17 @@ public partial class PummelMod
         get { return true; }
     }
 
-    public string DataFolder
+    private string DataFolder
     {
         get { return Path.Combine(m_modRootDirectory, "Data"); }
     }
 
-    public string MetaDataPath
+    internal string MetaDataPath
     {
         get { return Path.Combine(DataFolder, "Meta.json"); }
     }
 
-    public string WorkshopItemPath
+    private string WorkshopItemPath
     {
         get { return Path.Combine(DataFolder, "WorkshopItem.json"); }
     }
@@ -62,7 +62,7 @@ public partial class PummelMod
     }
 
     /// <summary>A new mod of <paramref name="type"/> in <paramref name="path"/>, with its empty folders.</summary>
-    public static PummelMod CreateNew(string path, PummelModType type, string description)
+    internal static PummelMod CreateNew(string path, PummelModType type, string description)
     {
         PummelMod mod = OfType(type);
         mod.m_modRootDirectory = path;
@@ -76,7 +76,7 @@ public partial class PummelMod
 
     /// <summary>The mod in the folder <paramref name="path"/>, read from its data files;
     /// <see cref="lastResult"/> tells whether they could be read.</summary>
-    public static PummelMod Read(string path)
+    internal static PummelMod Read(string path)
     {
         ModMetaData meta;
         ModLoadResult result = ModDataReaderWriter.LoadObjectFromJson(Path.Combine(path, "Data", "Meta.json"), out meta);
@@ -92,7 +92,7 @@ public partial class PummelMod
     }
 
     /// <summary>Writes Data/Meta.json and Data/WorkshopItem.json.</summary>
-    public void WriteData()
+    internal void WriteData()
     {
         Directory.CreateDirectory(DataFolder);
         ModDataReaderWriter.SaveObjectToJson(MetaDataPath, m_metaData);

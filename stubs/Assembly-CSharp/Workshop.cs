@@ -1,5 +1,6 @@
 // Stand-in for the game's Steam Workshop publishing (Assembly-CSharp): the Publish button's popup, the
 // installer that creates and updates the Workshop item through SteamUGC, and the browser's delete.
+using System.IO;
 using System.Runtime.CompilerServices;
 using Steamworks;
 using UnityEngine;
@@ -110,7 +111,8 @@ public partial class WorkshopModInstaller
     public void SetUGCPreviewFiles(UGCQueryHandle_t queryHandle, PummelMod mod)
     {
         if (mod == null || mod.workshopItem == null) return;
-        SteamUGC.Calls.Add("SetUGCPreviewFiles:" + mod.workshopItem.previewFiles.Count);
+        UGCUpdateHandle_t handle = SteamUGC.StartItemUpdate(s_appId, new PublishedFileId_t(mod.workshopItem.publishedFileId));
+        SteamUGC.SetItemPreview(handle, Path.Combine(mod.GetModPath(), "Data", "Preview.jpg"));
     }
 }
 

@@ -66,7 +66,7 @@ namespace Steamworks
     public static class SteamUGC
     {
         /// <summary>Every call that reached the stand-in, in order ("CreateItem", ...).</summary>
-        public static readonly List<string> Calls = new List<string>();
+        internal static readonly List<string> Calls = new List<string>();
 
         private static ulong s_nextCall = 1;
 
@@ -100,6 +100,13 @@ namespace Steamworks
         public static bool SetItemContent(UGCUpdateHandle_t handle, string pszContentFolder)
         {
             Record("SetItemContent");
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool SetItemPreview(UGCUpdateHandle_t handle, string pszPreviewFile)
+        {
+            Record("SetItemPreview");
             return true;
         }
 
