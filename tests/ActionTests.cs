@@ -105,11 +105,11 @@ public class ActionTests
         Assert.Equal("RandomBetweenTwoValues", (string)entry["actions"][0]["parameters"]["m_seconds"]["valueType"]);
         Assert.Equal("NOT_FOUND", h.Fail("get_action_graph", new { guid = brain, component = "Trigger" }));
 
-        // A Trigger component's action lists are shown only while their switch is on.
+        // A new Trigger component's On Enter list is hidden in the inspector (its switch is off).
         string zone = (string)h.Ok("create_object", new { kind = "trigger" })["guid"];
         JToken enter = h.Ok("get_action_graph", new { guid = zone }).First(e => (string)e["triggerName"] == "OnEnterActions");
         Assert.False((bool)enter["editable"]);
-        Assert.Contains("TriggerOnEnter", (string)enter["reason"]);
+        Assert.Contains("OnEnterActions", (string)enter["reason"]);
         Assert.Equal("INVALID_PARAMS", h.Fail("add_action", new { guid = zone, trigger = "OnEnterActions", type = "Wait" }));
 
         JToken added = h.Ok("add_action", new { scope = "playerSettings", trigger = "tickTrigger", type = "AddScore" });
