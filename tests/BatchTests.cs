@@ -53,7 +53,6 @@ public class BatchTests
     [InlineData(@"{""steps"": [{""tool"": ""no_such_tool""}]}")]
     [InlineData(@"{""steps"": [{""tool"": ""run_batch"", ""params"": {""steps"": []}}]}")]
     [InlineData(@"{""steps"": [{""id"": ""a"", ""tool"": ""ping""}, {""id"": ""a"", ""tool"": ""ping""}]}")]
-    [InlineData(@"{""steps"": [{""tool"": ""ping"", ""param"": {}}]}")]
     [InlineData(@"{""steps"": [{""tool"": ""ping""}, {""tool"": ""set_transform"", ""params"": {""guid"": ""x""}}]}")]
     public void PlanIsRefusedAsAWhole(string plan)
     {

@@ -35,8 +35,6 @@ namespace PummelPartyMcp.Core
     /// </summary>
     public sealed class BatchPlan
     {
-        private static readonly string[] s_stepKeys = { "tool", "params", "id" };
-
         public IReadOnlyList<BatchStep> Steps;
         /// <summary>Stop after the first failed step; by default the later steps still run.</summary>
         public bool StopOnError;
@@ -62,12 +60,6 @@ namespace PummelPartyMcp.Core
                 string where = "steps[" + i + "]";
                 var obj = steps[i] as JObject;
                 if (obj == null) throw RpcException.InvalidParams(where + " must be an object {tool, params?, id?}");
-                foreach (JProperty p in obj.Properties())
-                {
-                    if (Array.IndexOf(s_stepKeys, p.Name) < 0)
-                        throw RpcException.InvalidParams(where + ": unknown key '" + SafeText.Name(p.Name) + "' (a step has tool, params and id)");
-                }
-
                 JToken toolToken = obj["tool"];
                 if (toolToken == null || toolToken.Type != JTokenType.String || ((string)toolToken).Length == 0)
                     throw RpcException.InvalidParams(where + ".tool must be a tool name");
