@@ -175,7 +175,7 @@ public class ComponentTests
             matches.Select((m, i) => new RefComponent { TypeName = "ModLight", Guid = "c" + i, Matches = m }).ToList();
 
         Assert.Equal(RefSource.Asset, ReferenceRules.Decide(guid, true, null, null, ExpectedRefKind.Other, false, null, "Light", "p").Source);
-        RefDecision component = ReferenceRules.Decide(guid, true, guid, "Lamp", ExpectedRefKind.Component, false, () => Comps(false, true), "Light", "p");
+        RefDecision component = ReferenceRules.Decide(guid, true, guid, "Lamp", ExpectedRefKind.Other, false, () => Comps(false, true), "Light", "p");
         Assert.Equal(RefSource.ObjectComponent, component.Source);
         Assert.Equal(1, component.ComponentIndex);
         Assert.Equal(RefSource.Asset, ReferenceRules.Decide(guid, true, guid, "Lamp", ExpectedRefKind.Transform, true, () => Comps(true), "Transform", "p").Source);

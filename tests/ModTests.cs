@@ -157,7 +157,6 @@ public class ModTests
     [Theory]
     [InlineData("MCP_Demo-2", null)]
     [InlineData(null, "is empty")]
-    [InlineData("Demo", "does not start with MCP_")]
     [InlineData("mcp_Demo", "does not start with MCP_")]
     [InlineData("MCP_", "has nothing after MCP_")]
     [InlineData("MCP_a/../b", "contains '/'")]

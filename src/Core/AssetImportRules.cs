@@ -23,11 +23,11 @@ namespace PummelPartyMcp.Core
     /// </summary>
     public static class AssetImportRules
     {
-        public const int MaxNameLength = 64;
-        public const int MaxTextureSide = 8192;
-        public const int MaxObjVertexLines = 500000;
-        public const int MaxObjFaceLines = 1000000;
-        public const int MaxNumberedDuplicates = 20;
+        private const int MaxNameLength = 64;
+        private const int MaxTextureSide = 8192;
+        private const int MaxObjVertexLines = 500000;
+        private const int MaxObjFaceLines = 1000000;
+        private const int MaxNumberedDuplicates = 20;
 
         /// <summary>Lower case, with the dot.</summary>
         public static readonly string[] AllowedExtensions = { ".png", ".jpg", ".jpeg", ".obj", ".wav", ".mp3", ".ogg" };
@@ -578,7 +578,6 @@ namespace PummelPartyMcp.Core
                     try { File.Delete(d.FullPath); cleaned = "the partial copy was deleted"; }
                     catch (Exception de) { cleaned = "the partial copy could not be deleted (" + de.Message + ")"; }
                 }
-                if (e is RpcException) throw;
                 throw new RpcException("IMPORT_FAILED", "copying the file into the mod failed (" + e.Message + "); " + cleaned +
                     "; the source file was not touched", new Newtonsoft.Json.Linq.JObject { ["sourceTouched"] = false });
             }

@@ -9,6 +9,5 @@ namespace PummelPartyMcp.Core
         AwaitPush,
         /// <summary>Wait until the undo baseline covers the target.</summary>
         AwaitBaseline,
-        Branch,
     }
 }

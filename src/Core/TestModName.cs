@@ -7,9 +7,9 @@ namespace PummelPartyMcp.Core
     /// </summary>
     public static class TestModName
     {
-        public const string Prefix = "MCP_";
+        private const string Prefix = "MCP_";
 
-        public const int MaxLength = 64;
+        private const int MaxLength = 64;
 
         public static bool IsValid(string name)
         {

@@ -18,8 +18,7 @@ namespace PummelPartyMcp.Core
         public ToolContext(string method, JObject parameters, IMainThreadDispatcher dispatcher, TimeSpan mainThreadTimeout)
         {
             Method = method;
-            // A tool always sees an object, even when the caller sent none.
-            Params = parameters ?? new JObject();
+            Params = parameters;
             Dispatcher = dispatcher;
             MainThreadTimeout = mainThreadTimeout;
         }

@@ -25,11 +25,8 @@ namespace PummelPartyMcp.Core
         /// <summary>Adds a tool; a second tool under the same name throws.</summary>
         public void Register(ToolDefinition def)
         {
-            if (def == null) throw new ArgumentNullException(nameof(def));
             lock (m_tools)
             {
-                if (m_tools.ContainsKey(def.Name))
-                    throw new InvalidOperationException("tool '" + def.Name + "' is registered twice");
                 m_tools.Add(def.Name, new RegisteredTool(this, def));
             }
         }
@@ -39,9 +36,7 @@ namespace PummelPartyMcp.Core
         {
             lock (m_tools)
             {
-                if (name != null) return m_tools.TryGetValue(name, out tool);
-                tool = null;
-                return false;
+                return m_tools.TryGetValue(name, out tool);
             }
         }
 

@@ -244,7 +244,6 @@ namespace PummelPartyMcp.Core
         GameObject,
         Transform,
         Other,
-        Component = Other,
     }
 
     /// <summary>How a read asset reference is shown.</summary>

@@ -11,10 +11,10 @@ namespace PummelPartyMcp.Game
     internal sealed class PlaytestWatch
     {
         /// <summary>
-        /// Passed to the feed with each minigame sample so it can classify the state value; taken
-        /// from the same enum members PlaytestStateReader compares.
+        /// Passed to the feed with each minigame sample so it can classify the state value; the
+        /// numbers are used as they stand.
         /// </summary>
-        public static readonly MinigameStateIds StateIds = new MinigameStateIds { Playing = (int)MinigameControllerState.Playing, FinishedA = (int)MinigameControllerState.Round_Rewards, FinishedB = (int)MinigameControllerState.Minigame_Rewards };
+        public static readonly MinigameStateIds StateIds = new MinigameStateIds { Playing = 7, FinishedA = 8, FinishedB = 9 };
 
         private readonly PlaytestFeed m_feed;
         private readonly IPluginLog m_log;

@@ -260,7 +260,7 @@ namespace PummelPartyMcp.Game
             // Only GameObject and Transform get their own kinds. Every other expected type is
             // treated as a component.
             var kind = expected == typeof(GameObject) ? ExpectedRefKind.GameObject
-                : expected == typeof(Transform) ? ExpectedRefKind.Transform : ExpectedRefKind.Component;
+                : expected == typeof(Transform) ? ExpectedRefKind.Transform : ExpectedRefKind.Other;
             List<ModBehaviour> comps = null;
             // The callback fills comps. Any decision other than Asset relies on Decide having run
             // it, or comps is still null below.

@@ -55,12 +55,6 @@ public partial class EditorSelectionManager
         SelectionChanged();
     }
 
-    public void SelectAsset(ModAsset asset)
-    {
-        m_selectedAsset = asset;
-        m_selectedAssetDirty = false;
-    }
-
     public bool IsAnAssetSelected()
     {
         return m_selectedAsset != null;
@@ -79,12 +73,6 @@ public partial class EditorSelectionManager
     public bool IsSelectedAssetDirty()
     {
         return m_selectedAsset != null && m_selectedAssetDirty;
-    }
-
-    /// <summary>The selected asset's inspector settings were changed and not applied yet.</summary>
-    public void MarkSelectedAssetDirty()
-    {
-        m_selectedAssetDirty = m_selectedAsset != null;
     }
 
     /// <summary>Takes the selected asset's current settings as the clean state.</summary>

@@ -20,7 +20,6 @@ public partial class EditorSystem
         m_sceneViewCamera = camera.AddComponent<Camera>();
         camera.AddComponent<PostProcessLayer>();
         m_postProcessVolume = new GameObject("Post Process Volume").AddComponent<PostProcessVolume>();
-        m_postProcessVolume.isGlobal = true;
     }
 
     partial void LoadSettings(PummelMod mod)

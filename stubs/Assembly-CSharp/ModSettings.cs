@@ -171,12 +171,10 @@ public partial class MinigameModSettings : ModSettings
 {
     public SimpleModControllerSettings SimpleMinigameSettings = new SimpleModControllerSettings();
     public SimpleModPlayerSettings SimpleModPlayerSettings = new SimpleModPlayerSettings();
-    private int m_controlsGenerated;
 
     /// <summary>Rebuilds the minigame's control widgets from the current settings.</summary>
     public void GenerateMinigameControls()
     {
-        m_controlsGenerated++;
     }
 }
 

@@ -61,14 +61,10 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
         Debug = 32,
-        All = 63,
     }
 
     /// <summary>A named log source; each line goes to the console as "[Level  :Source] message".</summary>
@@ -81,7 +77,7 @@ namespace BepInEx.Logging
             SourceName = sourceName;
         }
 
-        public string SourceName { get; }
+        private string SourceName { get; }
 
         public void Log(LogLevel level, object data)
         {
@@ -93,11 +89,6 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data)
-        {
-            Log(LogLevel.Fatal, data);
-        }
-
         public void LogError(object data)
         {
             Log(LogLevel.Error, data);
@@ -106,11 +97,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data)
         {
             Log(LogLevel.Warning, data);
-        }
-
-        public void LogMessage(object data)
-        {
-            Log(LogLevel.Message, data);
         }
 
         public void LogInfo(object data)

@@ -21,10 +21,6 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
         private Dictionary<ConfigDefinition, string> m_fileValues = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -40,8 +36,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -64,7 +58,7 @@ namespace BepInEx.Configuration
                 {
                     entry.SetSerializedValue(text);
                 }
-                else if (SaveOnConfigSet)
+                else
                 {
                     Save();
                 }
@@ -126,10 +120,7 @@ namespace BepInEx.Configuration
 
         internal void EntryChanged()
         {
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            Save();
         }
 
         private static Dictionary<ConfigDefinition, string> Parse(string path)
@@ -197,18 +188,15 @@ namespace BepInEx.Configuration
     {
         internal static readonly ConfigDescription Empty = new ConfigDescription("");
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
     }
 
     /// <summary>A rule a setting's values must follow.</summary>
@@ -291,7 +279,7 @@ namespace BepInEx.Configuration
 
         public object DefaultValue { get; }
 
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         public string GetSerializedValue()
         {
@@ -376,8 +364,6 @@ namespace BepInEx.Configuration
             m_value = (T)ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get { return m_value; }
@@ -389,7 +375,6 @@ namespace BepInEx.Configuration
                     return;
                 }
                 m_value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.EntryChanged();
             }
         }
@@ -397,18 +382,11 @@ namespace BepInEx.Configuration
         public override object BoxedValue
         {
             get { return Value; }
-            set { Value = (T)value; }
         }
 
         internal override void SetQuietly(object value)
         {
-            var v = (T)ClampValue(value);
-            if (Equals(m_value, v))
-            {
-                return;
-            }
-            m_value = v;
-            SettingChanged?.Invoke(this, EventArgs.Empty);
+            m_value = (T)ClampValue(value);
         }
     }
 }

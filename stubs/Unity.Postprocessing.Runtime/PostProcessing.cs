@@ -15,40 +15,10 @@ namespace UnityEngine.Rendering.PostProcessing
     public class ParameterOverride<T> : ParameterOverride
     {
         public T value;
-
-        public ParameterOverride() : this(default(T), false)
-        {
-        }
-
-        public ParameterOverride(T value) : this(value, false)
-        {
-        }
-
-        public ParameterOverride(T value, bool overrideState)
-        {
-            this.value = value;
-            this.overrideState = overrideState;
-        }
-
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
-
-        public static implicit operator T(ParameterOverride<T> prop)
-        {
-            return prop.value;
-        }
     }
 
     [Serializable]
     public sealed class FloatParameter : ParameterOverride<float>
-    {
-    }
-
-    [Serializable]
-    public sealed class IntParameter : ParameterOverride<int>
     {
     }
 
@@ -59,11 +29,6 @@ namespace UnityEngine.Rendering.PostProcessing
 
     [Serializable]
     public sealed class ColorParameter : ParameterOverride<Color>
-    {
-    }
-
-    [Serializable]
-    public sealed class Vector4Parameter : ParameterOverride<Vector4>
     {
     }
 
@@ -103,8 +68,6 @@ namespace UnityEngine.Rendering.PostProcessing
     public sealed partial class Bloom : PostProcessEffectSettings
     {
         public FloatParameter intensity = new FloatParameter { value = 0f };
-
-        public FloatParameter threshold = new FloatParameter { value = 1f };
 
         public ColorParameter color = new ColorParameter { value = Color.white };
     }
@@ -172,24 +135,12 @@ namespace UnityEngine.Rendering.PostProcessing
         {
             return settings.Exists(s => s != null && s.GetType() == type);
         }
-
-        public bool TryGetSettings<T>(out T outSetting) where T : PostProcessEffectSettings
-        {
-            outSetting = (T)settings.Find(s => s is T);
-            return outSetting != null;
-        }
     }
 
     /// <summary>Applies a profile to the cameras it reaches.</summary>
     public sealed partial class PostProcessVolume : MonoBehaviour
     {
         public PostProcessProfile sharedProfile;
-
-        public bool isGlobal;
-
-        public float weight = 1f;
-
-        public float priority;
     }
 
     /// <summary>The camera's post-processing pass.</summary>

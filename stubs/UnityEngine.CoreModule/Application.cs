@@ -18,28 +18,17 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
-        public static event LogCallback logMessageReceived;
-
         public static event LogCallback logMessageReceivedThreaded;
 
         public static string version { get; set; } = "1.0";
 
         public static string unityVersion { get; set; } = "2019.4.40f1";
 
-        public static string productName { get; set; } = "Game";
-
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "persistent");
-
-        public static string dataPath { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
-
-        public static bool isPlaying => true;
-
-        public static bool isEditor => false;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
-            logMessageReceived?.Invoke(condition, stackTrace, type);
         }
     }
 
@@ -51,19 +40,9 @@ namespace UnityEngine
             Application.RaiseLog(Text(message), "", LogType.Log);
         }
 
-        public static void LogFormat(string format, params object[] args)
-        {
-            Log(string.Format(format, args));
-        }
-
         public static void LogWarning(object message)
         {
             Application.RaiseLog(Text(message), "", LogType.Warning);
-        }
-
-        public static void LogWarningFormat(string format, params object[] args)
-        {
-            LogWarning(string.Format(format, args));
         }
 
         public static void LogError(object message)
@@ -71,19 +50,9 @@ namespace UnityEngine
             Application.RaiseLog(Text(message), Environment.StackTrace, LogType.Error);
         }
 
-        public static void LogErrorFormat(string format, params object[] args)
-        {
-            LogError(string.Format(format, args));
-        }
-
         public static void LogException(Exception exception)
         {
             Application.RaiseLog(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        }
-
-        public static void LogAssertion(object message)
-        {
-            Application.RaiseLog(Text(message), Environment.StackTrace, LogType.Assert);
         }
 
         private static string Text(object message)
@@ -107,26 +76,6 @@ namespace UnityEngine
         {
             return false;
         }
-
-        public static bool GetMouseButtonDown(int button)
-        {
-            return false;
-        }
-
-        public static bool GetKey(KeyCode key)
-        {
-            return false;
-        }
-
-        public static bool GetKeyDown(KeyCode key)
-        {
-            return false;
-        }
-    }
-
-    public enum KeyCode
-    {
-        None = 0,
     }
 
     /// <summary>Stored preferences, kept for the session.</summary>
@@ -150,14 +99,6 @@ namespace UnityEngine
                 return s_values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
             }
         }
-
-        public static bool HasKey(string key)
-        {
-            lock (s_values)
-            {
-                return s_values.ContainsKey(key);
-            }
-        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -170,14 +111,9 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
     /// <summary>Limits a numeric field to [min, max] in the inspector.</summary>
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class RangeAttribute : PropertyAttribute
+    public sealed class RangeAttribute : Attribute
     {
         public readonly float min;
         public readonly float max;
@@ -188,87 +124,11 @@ namespace UnityEngine
             this.max = max;
         }
     }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public abstract class PropertyAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : PropertyAttribute
-    {
-        public readonly string tooltip;
-
-        public TooltipAttribute(string tooltip)
-        {
-            this.tooltip = tooltip;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HeaderAttribute : PropertyAttribute
-    {
-        public readonly string header;
-
-        public HeaderAttribute(string header)
-        {
-            this.header = header;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0;
-
-        public RequireComponent(Type requiredComponent)
-        {
-            m_Type0 = requiredComponent;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
 }
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
-    public delegate void UnityAction<T0>(T0 arg0);
-
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
-    /// <summary>A list of listeners called in order.</summary>
-    public class UnityEvent
-    {
-        private readonly System.Collections.Generic.List<UnityAction> m_listeners = new System.Collections.Generic.List<UnityAction>();
-
-        public void AddListener(UnityAction call)
-        {
-            m_listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            m_listeners.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_listeners.Clear();
-        }
-
-        public void Invoke()
-        {
-            foreach (UnityAction a in m_listeners.ToArray())
-            {
-                a();
-            }
-        }
-    }
 }
 
 namespace UnityEngine.SceneManagement

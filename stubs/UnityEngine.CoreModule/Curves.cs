@@ -77,21 +77,6 @@ namespace UnityEngine
 
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
 
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
-        public int AddKey(Keyframe key)
-        {
-            if (m_keys.Any(k => k.time == key.time))
-            {
-                return -1;
-            }
-            keys = m_keys.Concat(new[] { key }).ToArray();
-            return Array.FindIndex(m_keys, k => k.time == key.time);
-        }
-
         public float Evaluate(float time)
         {
             if (m_keys.Length == 0)
@@ -124,12 +109,6 @@ namespace UnityEngine
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
         {
             return new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
         }
     }
 

@@ -251,11 +251,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine co, IEnumerator routine)
-        {
-            Stop(c => c.m_owner == owner && (c == co || (routine != null && c.m_routine == routine)));
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             Stop(c => c.m_owner == owner);
@@ -437,16 +432,12 @@ namespace UnityEngine
     /// <summary>The frame clock: one frame is 1/60 s of game time, scaled by timeScale.</summary>
     public static class Time
     {
-        private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
         private static int s_frameCount;
         private static float s_time;
-        private static float s_unscaledTime;
 
         public static int frameCount => s_frameCount;
 
         public static float time => s_time;
-
-        public static float unscaledTime => s_unscaledTime;
 
         public static float timeScale { get; set; } = 1f;
 
@@ -454,13 +445,10 @@ namespace UnityEngine
 
         public static float deltaTime => unscaledDeltaTime * timeScale;
 
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-
         internal static void Advance()
         {
             s_frameCount++;
             s_time += deltaTime;
-            s_unscaledTime += unscaledDeltaTime;
         }
     }
 }

@@ -59,11 +59,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
         public void SetActive(bool value)
         {
             if (m_activeSelf == value)
@@ -120,12 +115,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal void AttachClone(Component c)
-        {
-            c.m_gameObject = this;
-            m_components.Add(c);
-        }
-
         public Component GetComponent(Type type)
         {
             return m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
@@ -159,16 +148,6 @@ namespace UnityEngine
             return m_components.Where(c => type.IsInstanceOfType(c) && !c.m_destroyed).ToArray();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return GetComponentsInChildren<T>(false);
@@ -193,56 +172,6 @@ namespace UnityEngine
             {
                 Collect(child.gameObject, includeInactive, found);
             }
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null)
-                {
-                    return c;
-                }
-            }
-            return default(T);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    found.AddRange(t.gameObject.GetComponents<T>());
-                }
-            }
-            return found.ToArray();
-        }
-
-        /// <summary>The active object with this name (a path with '/' walks down from a root).</summary>
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in FindObjectsOfType<GameObject>())
-            {
-                if (go.transform.parent != null)
-                {
-                    continue;
-                }
-                if (go.name == name)
-                {
-                    return go;
-                }
-                Transform t = name.Contains("/") && name.StartsWith(go.name + "/", StringComparison.Ordinal)
-                    ? go.transform.Find(name.Substring(go.name.Length + 1))
-                    : null;
-                if (t != null)
-                {
-                    return t.gameObject;
-                }
-            }
-            return FindObjectsOfType<GameObject>().FirstOrDefault(go => go.name == name);
         }
 
         /// <summary>Destroys the whole subtree: OnDisable while it was active, then OnDestroy.</summary>
@@ -287,96 +216,6 @@ namespace UnityEngine
                 CollectTree(child.gameObject, all);
             }
         }
-
-        /// <summary>
-        /// Copies this subtree as Instantiate does: names get "(Clone)" on the root, components are
-        /// new instances with the serialized fields copied and references inside the tree remapped.
-        /// </summary>
-        internal GameObject CloneTree(Transform parent, bool worldPositionStays, out Dictionary<Object, Object> map)
-        {
-            map = new Dictionary<Object, Object>();
-            var pairs = new List<KeyValuePair<Component, Component>>();
-            GameObject clone = CloneNode(this, map, pairs);
-            clone.name = name + "(Clone)";
-            var ct = clone.transform;
-            if (parent == null)
-            {
-                ct.localPosition = transform.position;
-                ct.localRotation = transform.rotation;
-            }
-            else
-            {
-                if (worldPositionStays)
-                {
-                    Vector3 pos = transform.position;
-                    Quaternion rot = transform.rotation;
-                    ct.SetParentRaw(parent);
-                    ct.position = pos;
-                    ct.rotation = rot;
-                }
-                else
-                {
-                    ct.SetParentRaw(parent);
-                }
-            }
-            foreach (var pair in pairs)
-            {
-                FieldCopier.CopyFields(pair.Key, pair.Value, map);
-                var b = pair.Key as Behaviour;
-                if (b != null)
-                {
-                    ((Behaviour)pair.Value).m_enabled = b.m_enabled;
-                }
-            }
-            if (clone.activeInHierarchy)
-            {
-                EngineLoop.ActivationChanged(clone, true);
-            }
-            return clone;
-        }
-
-        private static GameObject CloneNode(GameObject source, Dictionary<Object, Object> map,
-                                            List<KeyValuePair<Component, Component>> pairs)
-        {
-            var go = new GameObject(source.name);
-            go.m_activeSelf = source.m_activeSelf;
-            go.layer = source.layer;
-            go.tag = source.tag;
-            go.hideFlags = source.hideFlags;
-            map[source] = go;
-            Transform st = source.transform, gt = go.transform;
-            gt.localPosition = st.localPosition;
-            gt.localRotation = st.localRotation;
-            gt.localScale = st.localScale;
-            map[st] = gt;
-            foreach (Component c in source.m_components)
-            {
-                if (c is Transform || c.m_destroyed)
-                {
-                    continue;
-                }
-                GameObject previous = s_constructingFor;
-                s_constructingFor = go;
-                Component copy;
-                try
-                {
-                    copy = (Component)Activator.CreateInstance(c.GetType(), true);
-                }
-                finally
-                {
-                    s_constructingFor = previous;
-                }
-                go.AttachClone(copy);
-                map[c] = copy;
-                pairs.Add(new KeyValuePair<Component, Component>(c, copy));
-            }
-            foreach (Transform child in st.Children())
-            {
-                GameObject childCopy = CloneNode(child.gameObject, map, pairs);
-                childCopy.transform.SetParentRaw(gt);
-            }
-            return go;
-        }
     }
 
     /// <summary>A part of a GameObject.</summary>
@@ -399,11 +238,6 @@ namespace UnityEngine
             set { m_gameObject.tag = value; }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return m_gameObject.CompareTag(tag);
-        }
-
         public Component GetComponent(Type type)
         {
             return m_gameObject.GetComponent(type);
@@ -424,16 +258,6 @@ namespace UnityEngine
             return m_gameObject.GetComponents<T>();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return m_gameObject.GetComponentInChildren<T>();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentInChildren<T>(includeInactive);
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return m_gameObject.GetComponentsInChildren<T>();
@@ -442,16 +266,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             return m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            return m_gameObject.GetComponentInParent<T>();
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            return m_gameObject.GetComponentsInParent<T>(includeInactive);
         }
 
         internal void DestroyComponent()
@@ -509,24 +323,9 @@ namespace UnityEngine
             return EngineLoop.StartCoroutine(this, routine);
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            EngineLoop.StopCoroutine(this, routine, null);
-        }
-
-        public void StopCoroutine(System.Collections.IEnumerator routine)
-        {
-            EngineLoop.StopCoroutine(this, null, routine);
-        }
-
         public void StopAllCoroutines()
         {
             EngineLoop.StopAllCoroutines(this);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 

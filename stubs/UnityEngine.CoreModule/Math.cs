@@ -8,9 +8,6 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
 
         public static float Clamp(float value, float min, float max)
         {
@@ -27,39 +24,9 @@ namespace UnityEngine
             return Clamp(value, 0f, 1f);
         }
 
-        public static float Lerp(float a, float b, float t)
-        {
-            return a + (b - a) * Clamp01(t);
-        }
-
         public static int RoundToInt(float f)
         {
             return (int)Math.Round(f, MidpointRounding.ToEven);
-        }
-
-        public static int FloorToInt(float f)
-        {
-            return (int)Math.Floor(f);
-        }
-
-        public static int CeilToInt(float f)
-        {
-            return (int)Math.Ceiling(f);
-        }
-
-        public static float Round(float f)
-        {
-            return (float)Math.Round(f, MidpointRounding.ToEven);
-        }
-
-        public static float Abs(float f)
-        {
-            return Math.Abs(f);
-        }
-
-        public static float Min(float a, float b)
-        {
-            return a < b ? a : b;
         }
 
         public static float Max(float a, float b)
@@ -67,44 +34,9 @@ namespace UnityEngine
             return a > b ? a : b;
         }
 
-        public static int Min(int a, int b)
-        {
-            return a < b ? a : b;
-        }
-
         public static int Max(int a, int b)
         {
             return a > b ? a : b;
-        }
-
-        public static float Sqrt(float f)
-        {
-            return (float)Math.Sqrt(f);
-        }
-
-        public static float Sin(float f)
-        {
-            return (float)Math.Sin(f);
-        }
-
-        public static float Cos(float f)
-        {
-            return (float)Math.Cos(f);
-        }
-
-        public static float Atan2(float y, float x)
-        {
-            return (float)Math.Atan2(y, x);
-        }
-
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-        }
-
-        public static float Repeat(float t, float length)
-        {
-            return Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
         }
     }
 
@@ -200,15 +132,9 @@ namespace UnityEngine
 
         public static Vector3 up => new Vector3(0f, 1f, 0f);
 
-        public static Vector3 down => new Vector3(0f, -1f, 0f);
-
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
-
         public static Vector3 right => new Vector3(1f, 0f, 0f);
 
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
 
@@ -228,20 +154,10 @@ namespace UnityEngine
             this = normalized;
         }
 
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return a + (b - a) * t;
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
@@ -281,8 +197,6 @@ namespace UnityEngine
             this.z = z;
             this.w = w;
         }
-
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
 
         public static bool operator ==(Vector4 a, Vector4 b) => a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w;
 
@@ -424,54 +338,6 @@ namespace UnityEngine
             return n < 1E-12f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static Quaternion LookRotation(Vector3 forward)
-        {
-            return LookRotation(forward, Vector3.up);
-        }
-
-        /// <summary>The rotation whose forward (+Z) is the given direction and whose up leans to upwards.</summary>
-        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
-        {
-            Vector3 f = forward.normalized;
-            if (f.sqrMagnitude < 1E-10f)
-            {
-                return identity;
-            }
-            Vector3 r = Vector3.Cross(upwards, f).normalized;
-            if (r.sqrMagnitude < 1E-10f)
-            {
-                r = Vector3.Cross(Math.Abs(f.y) < 0.9f ? Vector3.up : Vector3.right, f).normalized;
-            }
-            Vector3 u = Vector3.Cross(f, r);
-            // Columns of the rotation matrix: r, u, f.
-            float m00 = r.x, m01 = u.x, m02 = f.x;
-            float m10 = r.y, m11 = u.y, m12 = f.y;
-            float m20 = r.z, m21 = u.z, m22 = f.z;
-            float trace = m00 + m11 + m22;
-            Quaternion q;
-            if (trace > 0f)
-            {
-                float s = (float)Math.Sqrt(trace + 1f) * 2f;
-                q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
-            }
-            else if (m00 > m11 && m00 > m22)
-            {
-                float s = (float)Math.Sqrt(1f + m00 - m11 - m22) * 2f;
-                q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
-            }
-            else if (m11 > m22)
-            {
-                float s = (float)Math.Sqrt(1f + m11 - m00 - m22) * 2f;
-                q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
-            }
-            else
-            {
-                float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
-                q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
-            }
-            return q.Normalized();
-        }
-
         public static float Angle(Quaternion a, Quaternion b)
         {
             float dot = Math.Min(Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
@@ -531,14 +397,6 @@ namespace UnityEngine
 
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -550,8 +408,6 @@ namespace UnityEngine
         public static bool operator !=(Color a, Color b) => !(a == b);
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
 
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
@@ -611,14 +467,6 @@ namespace UnityEngine
 
         public float height { get { return m_height; } set { m_height = value; } }
 
-        public float xMin => m_x;
-
-        public float yMin => m_y;
-
-        public float xMax => m_x + m_width;
-
-        public float yMax => m_y + m_height;
-
         public Vector2 center => new Vector2(m_x + m_width / 2f, m_y + m_height / 2f);
 
         public Vector2 size => new Vector2(m_width, m_height);
@@ -651,26 +499,6 @@ namespace UnityEngine
         public Vector3 center { get { return m_center; } set { m_center = value; } }
 
         public Vector3 size { get { return m_extents * 2f; } set { m_extents = value * 0.5f; } }
-
-        public Vector3 extents { get { return m_extents; } set { m_extents = value; } }
-
-        public Vector3 min => m_center - m_extents;
-
-        public Vector3 max => m_center + m_extents;
-
-        public void Encapsulate(Vector3 point)
-        {
-            Vector3 lo = new Vector3(Math.Min(min.x, point.x), Math.Min(min.y, point.y), Math.Min(min.z, point.z));
-            Vector3 hi = new Vector3(Math.Max(max.x, point.x), Math.Max(max.y, point.y), Math.Max(max.z, point.z));
-            m_center = (lo + hi) * 0.5f;
-            m_extents = (hi - lo) * 0.5f;
-        }
-
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
-        }
 
         public override string ToString() => "Center: " + m_center + ", Extents: " + m_extents;
     }

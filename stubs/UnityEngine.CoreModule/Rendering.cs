@@ -152,22 +152,11 @@ namespace UnityEngine
             name = "";
         }
 
-        public Material(Material source)
-        {
-            m_shader = source.m_shader;
-            m_values = new Dictionary<string, object>(source.m_values);
-            m_keywords = new HashSet<string>(source.m_keywords);
-            renderQueue = source.renderQueue;
-            name = source.name;
-        }
-
         public Shader shader
         {
             get { return m_shader; }
             set { m_shader = value; }
         }
-
-        public int renderQueue { get; set; } = -1;
 
         public string[] shaderKeywords
         {
@@ -179,12 +168,6 @@ namespace UnityEngine
         {
             get { return GetColor("_Color"); }
             set { SetColor("_Color", value); }
-        }
-
-        public Texture mainTexture
-        {
-            get { return GetTexture("_MainTex"); }
-            set { SetTexture("_MainTex", value); }
         }
 
         public Vector2 mainTextureScale
@@ -246,17 +229,6 @@ namespace UnityEngine
             m_values[name] = value;
         }
 
-        public Vector4 GetVector(string name)
-        {
-            object v = Get(name);
-            return v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero;
-        }
-
-        public void SetVector(string name, Vector4 value)
-        {
-            m_values[name] = value;
-        }
-
         public Texture GetTexture(string name)
         {
             return Get(name) as Texture;
@@ -303,23 +275,6 @@ namespace UnityEngine
         {
             m_keywords.Remove(keyword);
         }
-
-        private Dictionary<string, string> m_tags = new Dictionary<string, string>();
-
-        public void SetOverrideTag(string tag, string val)
-        {
-            m_tags[tag] = val;
-        }
-
-        public string GetTag(string tag, bool searchFallbacks)
-        {
-            return m_tags.TryGetValue(tag, out string v) ? v : "";
-        }
-
-        internal override Object CloneObject()
-        {
-            return new Material(this);
-        }
     }
 
     /// <summary>Mesh data: vertices and the index lists of its sub-meshes.</summary>
@@ -327,7 +282,6 @@ namespace UnityEngine
     {
         private Vector3[] m_vertices = new Vector3[0];
         private Vector3[] m_normals = new Vector3[0];
-        private Vector2[] m_uv = new Vector2[0];
         private List<int[]> m_subMeshes = new List<int[]> { new int[0] };
 
         public Mesh()
@@ -345,12 +299,6 @@ namespace UnityEngine
         {
             get { return (Vector3[])m_normals.Clone(); }
             set { m_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        }
-
-        public Vector2[] uv
-        {
-            get { return (Vector2[])m_uv.Clone(); }
-            set { m_uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         }
 
         public int vertexCount => m_vertices.Length;
@@ -377,40 +325,9 @@ namespace UnityEngine
             set { m_subMeshes = new List<int[]> { (int[])(value ?? new int[0]).Clone() }; }
         }
 
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            if (submesh >= m_subMeshes.Count)
-            {
-                subMeshCount = submesh + 1;
-            }
-            m_subMeshes[submesh] = (int[])triangles.Clone();
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            return (int[])m_subMeshes[submesh].Clone();
-        }
-
         public uint GetIndexCount(int submesh)
         {
             return (uint)m_subMeshes[submesh].Length;
-        }
-
-        public Bounds bounds
-        {
-            get
-            {
-                if (m_vertices.Length == 0)
-                {
-                    return new Bounds(Vector3.zero, Vector3.zero);
-                }
-                var b = new Bounds(m_vertices[0], Vector3.zero);
-                foreach (Vector3 v in m_vertices)
-                {
-                    b.Encapsulate(v);
-                }
-                return b;
-            }
         }
 
         /// <summary>Face normals of the triangles, averaged per vertex.</summary>
@@ -434,148 +351,23 @@ namespace UnityEngine
             }
             m_normals = n;
         }
-
-        public void RecalculateBounds()
-        {
-        }
-
-        internal override Object CloneObject()
-        {
-            var copy = new Mesh
-            {
-                m_vertices = (Vector3[])m_vertices.Clone(),
-                m_normals = (Vector3[])m_normals.Clone(),
-                m_uv = (Vector2[])m_uv.Clone(),
-                m_subMeshes = m_subMeshes.Select(s => (int[])s.Clone()).ToList(),
-            };
-            return copy;
-        }
     }
 
     /// <summary>A camera; nothing is rendered.</summary>
     public partial class Camera : Behaviour
     {
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-
-        public static Camera current { get; internal set; }
-
-        public float fieldOfView { get; set; } = 60f;
-
-        public float nearClipPlane { get; set; } = 0.3f;
-
-        public float farClipPlane { get; set; } = 1000f;
-
-        public bool orthographic { get; set; }
-
-        public float orthographicSize { get; set; } = 5f;
-
-        public float aspect => Screen.height == 0 ? 1f : (float)Screen.width / Screen.height;
-
-        public int cullingMask { get; set; } = -1;
-
-        public Color backgroundColor { get; set; } = Color.black;
-
-        public RenderTexture targetTexture { get; set; }
-
-        public void Render()
-        {
-        }
-    }
-
-    public enum LightType
-    {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3,
-    }
-
-    /// <summary>A light; it lights nothing here.</summary>
-    public sealed partial class Light : Behaviour
-    {
-        public LightType type { get; set; } = LightType.Point;
-
-        public Color color { get; set; } = Color.white;
-
-        public float intensity { get; set; } = 1f;
-
-        public float range { get; set; } = 10f;
-
-        public float spotAngle { get; set; } = 30f;
     }
 
     /// <summary>Draws a mesh with materials; here it only holds them.</summary>
     public partial class Renderer : Component
     {
         private Material[] m_materials = new Material[0];
-        private bool m_enabled = true;
-
-        public bool enabled
-        {
-            get { return m_enabled; }
-            set { m_enabled = value; }
-        }
 
         public Material[] sharedMaterials
         {
             get { return (Material[])m_materials.Clone(); }
             set { m_materials = (Material[])(value ?? new Material[0]).Clone(); }
         }
-
-        public Material sharedMaterial
-        {
-            get { return m_materials.Length > 0 ? m_materials[0] : null; }
-            set
-            {
-                if (m_materials.Length == 0)
-                {
-                    m_materials = new Material[1];
-                }
-                m_materials[0] = value;
-            }
-        }
-
-        public Material[] materials
-        {
-            get { return sharedMaterials; }
-            set { sharedMaterials = value; }
-        }
-
-        public Material material
-        {
-            get { return sharedMaterial; }
-            set { sharedMaterial = value; }
-        }
-
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
-    }
-
-    public partial class MeshFilter : Component
-    {
-        public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get { return sharedMesh; }
-            set { sharedMesh = value; }
-        }
-    }
-
-    public partial class MeshRenderer : Renderer
-    {
-    }
-
-    public partial class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-    }
-
-    public partial class LineRenderer : Renderer
-    {
-    }
-
-    public partial class ParticleSystemRenderer : Renderer
-    {
     }
 
     /// <summary>Audio samples: only the length, rate and channel count are kept.</summary>
@@ -652,10 +444,6 @@ namespace UnityEngine
         public void Stop()
         {
             m_startTime = -1f;
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
         }
     }
 }

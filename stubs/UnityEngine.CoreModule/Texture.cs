@@ -7,23 +7,13 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        ARGB4444 = 2,
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
-        RGB565 = 7,
-        DXT1 = 10,
-        DXT5 = 12,
-        BC7 = 25,
     }
 
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
     }
 
     public enum FilterMode
@@ -64,20 +54,11 @@ namespace UnityEngine
 
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
-        public int anisoLevel { get; set; } = 1;
-
         internal void Allocate(int w, int h)
         {
             m_width = Math.Max(0, w);
             m_height = Math.Max(0, h);
             m_pixels = new Color32[m_width * m_height];
-        }
-
-        internal override Object CloneObject()
-        {
-            var copy = (Texture)base.CloneObject();
-            copy.m_pixels = (Color32[])m_pixels.Clone();
-            return copy;
         }
     }
 
@@ -85,7 +66,6 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         private TextureFormat m_format;
-        private bool m_mipChain;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
         {
@@ -94,65 +74,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             m_format = textureFormat;
-            m_mipChain = mipChain;
             Allocate(width, height);
-        }
-
-        public TextureFormat format => m_format;
-
-        public int mipmapCount => m_mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_width, m_height)), 2)) : 1;
-
-        public bool isReadable => true;
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, m_width - 1);
-            y = Mathf.Clamp(y, 0, m_height - 1);
-            return m_pixels[y * m_width + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height)
-            {
-                m_pixels[y * m_width + x] = color;
-            }
-        }
-
-        public Color[] GetPixels()
-        {
-            var colors = new Color[m_pixels.Length];
-            for (int i = 0; i < colors.Length; i++)
-            {
-                colors[i] = m_pixels[i];
-            }
-            return colors;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length != m_pixels.Length)
-            {
-                throw new ArgumentException("Array size must be at least width*height");
-            }
-            for (int i = 0; i < colors.Length; i++)
-            {
-                m_pixels[i] = colors[i];
-            }
-        }
-
-        public Color32[] GetPixels32()
-        {
-            return (Color32[])m_pixels.Clone();
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors.Length != m_pixels.Length)
-            {
-                throw new ArgumentException("Array size must be at least width*height");
-            }
-            Array.Copy(colors, m_pixels, colors.Length);
         }
 
         /// <summary>Copies a block of the active render texture (or the blank screen) into this texture.</summary>
@@ -220,31 +142,16 @@ namespace UnityEngine
     /// <summary>A texture the GPU renders into; GetTemporary hands out fresh ones.</summary>
     public partial class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default)
-        {
-        }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            this.depth = depth;
-            this.format = format;
             Allocate(width, height);
         }
-
-        public int depth { get; set; }
-
-        public RenderTextureFormat format { get; set; }
 
         public static RenderTexture active { get; set; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
             return new RenderTexture(width, height, depthBuffer, format);
-        }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
-        {
-            return GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
         }
 
         public static void ReleaseTemporary(RenderTexture temp)
