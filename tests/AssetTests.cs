@@ -134,6 +134,11 @@ public sealed class AssetTests
         string meta = File.ReadAllText(Path.Combine(ModDir(h, "MCP_Settings"), "Assets", "Textures", "Tile.png.pmeta"));
         Assert.Contains("\"Clamp\"", meta);
         Assert.Equal("INVALID_PARAMS", h.Fail("set_import_settings", new { guid, values = new { filterMode = "Blurry" } }));
+
+        // A prop whose mesh asset is missing (get_asset reads it so) is refused, not a crash.
+        string prop = (string)h.Ok("import_asset", new { path = Obj(Path.Combine(h.DataDir, "src"), "Quad.obj"), type = "prop" })["asset"]["guid"];
+        EditorSystem.Instance.CurrentMod.Assets.assets.OfType<PummelProp>().Single().MeshAsset = null;
+        Assert.Equal("INVALID_STATE", h.Fail("set_import_settings", new { guid = prop, values = new { recalculateNormals = true } }));
     }
 
     [Fact]
