@@ -77,6 +77,7 @@ public class ModTests
         using var h = TestHost.Start();
         h.OpenTestMod("MCP_Save");
         h.Ok("create_object", new { name = "Crate" });
+        h.Ok("set_mod_settings", new { section = "minigameSettings", values = new { roundCount = 4 } });
         Assert.True((bool)h.Ok("get_status")["hasUnsavedEdits"]);
         string meta = Path.Combine(ModsDir(h), "MCP_Save", "Data", "Meta.json");
         File.Delete(meta);
@@ -85,6 +86,11 @@ public class ModTests
         Assert.True((bool)saved["saved"]);
         Assert.True(File.Exists(meta));
         Assert.False((bool)h.Ok("get_status")["hasUnsavedEdits"]);
+
+        h.OpenTestMod("MCP_Other");
+        h.Ok("open_test_mod", new { name = "MCP_Save" });
+        Assert.Equal("Crate", (string)h.Ok("get_hierarchy")["children"][0]["name"]);
+        Assert.Equal(4, (int)h.Ok("get_mod_settings", new { section = "minigameSettings" })["sections"]["minigameSettings"]["values"]["roundCount"]);
     }
 
     [Fact]

@@ -1,6 +1,11 @@
-// Stand-in for the game's Mod Editor (Assembly-CSharp): the editor's scene (hierarchy and prefab roots), object creation, duplicate, delete, selection and undo managers.
+// Stand-in for the game's Mod Editor (Assembly-CSharp): the editor's scene (hierarchy and prefab roots, saved as
+// Data/MainScene.scene), object creation, duplicate, delete, selection and undo managers.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 /// <summary>What the editor's create menu builds.</summary>
 public enum ObjectType
@@ -98,9 +103,33 @@ public partial class EditorSystem
         }
     }
 
+    /// <summary>An empty scene with the objects of the mod's saved scene; a file that cannot be read leaves it empty.</summary>
     partial void LoadObjects(PummelMod mod)
     {
         ResetScene();
+        string path = ScenePath(mod);
+        if (!File.Exists(path))
+        {
+            return;
+        }
+        try
+        {
+            using (var reader = new BinaryReader(File.OpenRead(path), Encoding.UTF8))
+            {
+                Transform loaded = ModHierarchySerializer.LoadTransform(reader, m_hierarchyRoot).transform;
+                while (loaded.childCount > 0)
+                {
+                    loaded.GetChild(0).SetParent(m_hierarchyRoot, false);
+                }
+                loaded.SetParent(null, false);
+                Object.Destroy(loaded.gameObject);
+            }
+        }
+        catch (Exception e)
+        {
+            Debug.LogError("Could not load the scene '" + path + "': " + e.Message);
+            ResetScene();
+        }
     }
 
     partial void UnloadObjects(PummelMod mod)
@@ -110,7 +139,16 @@ public partial class EditorSystem
 
     partial void SaveObjects(PummelMod mod)
     {
+        using (var writer = new BinaryWriter(File.Create(ScenePath(mod))))
+        {
+            ModHierarchySerializer.SaveTransform(writer, m_hierarchyRoot, false, false);
+        }
         MarkUndoSaved();
+    }
+
+    private static string ScenePath(PummelMod mod)
+    {
+        return Path.Combine(mod.GetModPath(), "Data", "MainScene.scene");
     }
 
     /// <summary>An empty scene: new roots, no selection, new undo managers.</summary>

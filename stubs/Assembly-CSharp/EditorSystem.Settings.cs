@@ -1,5 +1,5 @@
-// Stand-in for the game's Mod Editor (Assembly-CSharp): the settings part of the editor — the scene view
-// camera with its post-processing layer, the volume showing the selected screen effects, and the screen
+// Stand-in for the game's Mod Editor (Assembly-CSharp): the settings part of the editor — loading and saving the
+// mod's settings, the scene view camera with its post-processing layer, the volume showing the selected screen effects, and the screen
 // grab that stores the scene view as Assets/Textures/Screenshot<N>.jpg in the open mod.
 using System.Collections;
 using System.IO;
@@ -24,9 +24,15 @@ public partial class EditorSystem
 
     partial void LoadSettings(PummelMod mod)
     {
+        mod.ReadSettings();
         // The volume shows the mod's selected screen effects.
         if (mod.postProcess != null) m_postProcessVolume.sharedProfile = mod.postProcess.GetPostProcessProfile();
         if (mod.lighting != null) mod.lighting.ApplyLightingChangesToRenderSettings(true);
+    }
+
+    partial void SaveSettings(PummelMod mod)
+    {
+        mod.WriteSettings();
     }
 
     /// <summary>Grabs the scene view at the end of the frame and stores it in the open mod as a new

@@ -1,9 +1,12 @@
 // Stand-in for the game's mod data (Assembly-CSharp): the metadata and Workshop item stored in a mod's
-// Data folder, the JSON reader/writer for them, and the editor's list of available mods.
+// Data folder, the JSON reader/writer for them and for the mod's settings, and the editor's list of available mods.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
+using UnityEngine;
 
 [Serializable]
 public partial class ModMetaData
@@ -41,7 +44,10 @@ public static partial class ModDataReaderWriter
     private static readonly JsonSerializerSettings s_settings = new JsonSerializerSettings
     {
         Formatting = Formatting.Indented,
-        Converters = { new GuidConverter() },
+        Converters = { new GuidConverter(), new AssetObjectConverter() },
+        ContractResolver = new SerializedFieldResolver(),
+        TypeNameHandling = TypeNameHandling.Auto,
+        ObjectCreationHandling = ObjectCreationHandling.Replace,
     };
 
     public static ModLoadResult LoadObjectFromJson<T>(string path, out T obj)
@@ -62,6 +68,67 @@ public static partial class ModDataReaderWriter
     public static void SaveObjectToJson(string path, object obj)
     {
         File.WriteAllText(path, JsonConvert.SerializeObject(obj, s_settings));
+    }
+
+    /// <summary>Reads the file's values into <paramref name="obj"/>; what the file lacks keeps its value.</summary>
+    internal static ModLoadResult PopulateObjectFromJson(string path, object obj)
+    {
+        if (!File.Exists(path)) return ModLoadResult.FileNotFound;
+        try
+        {
+            JsonConvert.PopulateObject(File.ReadAllText(path), obj, s_settings);
+        }
+        catch (Exception)
+        {
+            return ModLoadResult.InvalidData;
+        }
+        return ModLoadResult.Success;
+    }
+
+    /// <summary>Keeps what the engine's serializer keeps: the fields that are public or [SerializeField] and not
+    /// [NonSerialized] (every field of a struct such as Rect), up to the engine's object base; no properties.</summary>
+    private sealed class SerializedFieldResolver : DefaultContractResolver
+    {
+        protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
+        {
+            var properties = new List<JsonProperty>();
+            for (Type t = type; t != null && t != typeof(object) && t != typeof(UnityEngine.Object); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (f.IsNotSerialized || !(f.IsPublic || type.IsValueType || f.IsDefined(typeof(SerializeField), false))) continue;
+                    JsonProperty property = CreateProperty(f, memberSerialization);
+                    property.Readable = true;
+                    property.Writable = true;
+                    properties.Add(property);
+                }
+            }
+            return properties;
+        }
+    }
+
+    /// <summary>Stores a texture or audio clip as the guid of the asset that holds it.</summary>
+    private sealed class AssetObjectConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType)
+        {
+            return typeof(Texture).IsAssignableFrom(objectType) || typeof(AudioClip).IsAssignableFrom(objectType);
+        }
+
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            ModAsset asset = WorkshopController.Instance.GetAssetWithObject((UnityEngine.Object)value);
+            writer.WriteValue(asset != null ? asset.guid.ToString() : null);
+        }
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            Guid g;
+            ModAsset asset = Guid.TryParse(reader.Value as string, out g) && EditorSystem.Instance != null
+                ? EditorSystem.Instance.GetAssetWithGuid(new SerializableGuid(g)) : null;
+            UnityEngine.Object obj = asset != null ? asset.unityObjectAddressable : null;
+            return objectType.IsInstanceOfType(obj) ? obj : null;
+        }
     }
 
     /// <summary>Stores a SerializableGuid as its text.</summary>

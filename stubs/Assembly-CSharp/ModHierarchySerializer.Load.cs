@@ -1,4 +1,4 @@
-// Stand-in for the game's mod hierarchy reader (Assembly-CSharp): builds the objects of a .pfab written by SaveTransform.
+// Stand-in for the game's mod hierarchy reader (Assembly-CSharp): builds the objects of a .pfab or the saved scene written by SaveTransform.
 // References to other objects and assets are stored as identities only, so they load as none.
 using System;
 using System.Collections;

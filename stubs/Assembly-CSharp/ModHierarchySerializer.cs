@@ -1,4 +1,4 @@
-// Stand-in for the game (Assembly-CSharp): the mod hierarchy writer (.pfab files and the editor's undo snapshots) and object cloning.
+// Stand-in for the game (Assembly-CSharp): the mod hierarchy writer (.pfab files, the saved scene and the editor's undo snapshots) and object cloning.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +14,9 @@ public static partial class ModHierarchySerializer
     public static ushort MajorVersion = 1;
     public static ushort MinorVersion = 0;
 
-    private const int MaxDepth = 10;
+    /// <summary>A popup nests its actions four values deeper (choices, choice, trigger, actions): this fits the
+    /// 8 popup levels of an action path and the values of the deepest action.</summary>
+    private const int MaxDepth = 40;
 
     private static readonly Dictionary<Type, FieldInfo[]> s_stateFields = new Dictionary<Type, FieldInfo[]>();
     private static readonly Dictionary<Type, FieldInfo[]> s_valueFields = new Dictionary<Type, FieldInfo[]>();

@@ -154,6 +154,7 @@ public partial class ModPostProcessSettings
 }
 
 /// <summary>A minigame's rules: rounds, end conditions and the top-down camera.</summary>
+[Serializable]
 public partial class SimpleModControllerSettings
 {
     [Range(1f, 10f)]
@@ -179,6 +180,7 @@ public partial class MinigameModSettings : ModSettings
 }
 
 /// <summary>A board's camera.</summary>
+[Serializable]
 public partial class BoardModCameraSettings
 {
     [Range(5f, 50f)]
@@ -188,6 +190,7 @@ public partial class BoardModCameraSettings
 }
 
 /// <summary>How a board's custom spaces look.</summary>
+[Serializable]
 public partial class BoardModCustomSpaceSettings
 {
     public bool useCustomSpaces;

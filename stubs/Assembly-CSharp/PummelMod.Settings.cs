@@ -1,5 +1,10 @@
 // Stand-in for the game's mod (Assembly-CSharp): the settings part of a mod — its settings object, its
-// lighting and screen effects (the mod's own Custom ones and the selected preset) and its preview image.
+// lighting and screen effects (the mod's own Custom ones and the selected preset) and its preview image,
+// saved in Data/ModSettings.json, Lighting.json, PostProcessing.data and the minigame definition or map details.
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine.Rendering.PostProcessing;
+
 public partial class PummelMod
 {
     protected ModSettings m_modSettings;
@@ -47,6 +52,63 @@ public partial class PummelMod
         var board = this as BoardMod;
         if (board != null) return board.GetMapDetails().previewImageGuid;
         return SerializableGuid.Empty;
+    }
+
+    /// <summary>Writes the settings, the lighting, the screen effects and the minigame definition or map details.</summary>
+    internal void WriteSettings()
+    {
+        if (m_modSettings != null) ModDataReaderWriter.SaveObjectToJson(SettingsFile("ModSettings.json"), m_modSettings);
+        if (DetailsFile() != null) ModDataReaderWriter.SaveObjectToJson(SettingsFile(DetailsFile()), Details());
+        ModDataReaderWriter.SaveObjectToJson(SettingsFile("Lighting.json"),
+            new PresetFile<ModLightingSettings> { preset = m_lightingPreset, custom = CustomLighting });
+        ModDataReaderWriter.SaveObjectToJson(SettingsFile("PostProcessing.data"),
+            new PresetFile<List<PostProcessEffectSettings>> { preset = m_postProcessingPreset, custom = CustomPostProcess.GetPostProcessProfile().settings });
+    }
+
+    /// <summary>Reads back what <see cref="WriteSettings"/> wrote; a missing file leaves the defaults.</summary>
+    internal void ReadSettings()
+    {
+        if (m_modSettings != null) ModDataReaderWriter.PopulateObjectFromJson(SettingsFile("ModSettings.json"), m_modSettings);
+        if (DetailsFile() != null) ModDataReaderWriter.PopulateObjectFromJson(SettingsFile(DetailsFile()), Details());
+        PresetFile<ModLightingSettings> lightingFile;
+        if (ModDataReaderWriter.LoadObjectFromJson(SettingsFile("Lighting.json"), out lightingFile) == ModLoadResult.Success)
+        {
+            if (lightingFile.custom != null) CustomLighting = lightingFile.custom;
+            m_lightingPreset = lightingFile.preset ?? "Custom";
+            lighting = ModLightingSettings.Presets.Find(p => p.PresetName == m_lightingPreset) ?? CustomLighting;
+        }
+        PresetFile<List<PostProcessEffectSettings>> effectsFile;
+        if (ModDataReaderWriter.LoadObjectFromJson(SettingsFile("PostProcessing.data"), out effectsFile) == ModLoadResult.Success)
+        {
+            if (effectsFile.custom != null) CustomPostProcess.GetPostProcessProfile().settings = effectsFile.custom;
+            m_postProcessingPreset = effectsFile.preset ?? "Custom";
+            postProcess = ModPostProcessSettings.Presets.Find(p => p.PresetName == m_postProcessingPreset) ?? CustomPostProcess;
+        }
+    }
+
+    private string SettingsFile(string name)
+    {
+        return Path.Combine(DataFolder, name);
+    }
+
+    private string DetailsFile()
+    {
+        return this is MinigameMod ? "MinigameDefinitionData.json" : this is BoardMod ? "MapDetails.json" : null;
+    }
+
+    private object Details()
+    {
+        var minigame = this as MinigameMod;
+        if (minigame != null) return minigame.GetMinigameDefinition();
+        var board = this as BoardMod;
+        return board != null ? board.GetMapDetails() : null;
+    }
+
+    /// <summary>What Lighting.json and PostProcessing.data hold: the selected preset and the mod's own values.</summary>
+    private sealed class PresetFile<T>
+    {
+        public string preset;
+        public T custom;
     }
 
     static partial void CreateOfType(PummelModType type, ref PummelMod mod)
