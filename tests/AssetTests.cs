@@ -169,6 +169,7 @@ public sealed class AssetTests
     {
         using var h = TestHost.Start();
         h.OpenTestMod("MCP_Remove");
+        h.Ok("create_object", new { kind = "cube" });
         string tex = Import(h, Png(Path.Combine(h.DataDir, "src"), "Used.png"));
         string mat = (string)h.Ok("create_material", new { properties = new { _MainTex = tex } })["asset"]["guid"];
 

@@ -1,4 +1,4 @@
-// Stand-in for the game (Assembly-CSharp): the editable mod components (their state, inspected properties and the private fields the plug-in reads).
+// Stand-in for the game (Assembly-CSharp): the editable mod components (their state, the engine renderers they drive, inspected properties and the private fields the plug-in reads).
 using ModSystem.Logic;
 using UnityEngine;
 
@@ -68,6 +68,11 @@ public partial class ModMeshRenderer : ModBehaviour
 {
     private Material[] m_tempMats;
 
+    private void Awake()
+    {
+        m_component = gameObject.AddComponent<Renderer>();
+    }
+
     public PummelMesh mesh { get; set; }
     public Material[] materials
     {
@@ -93,6 +98,11 @@ public partial class ModLineRenderer : ModBehaviour
 {
     private Material[] tempMats;
 
+    private void Awake()
+    {
+        m_component = gameObject.AddComponent<Renderer>();
+    }
+
     public Vector3[] positions { get; set; } = new Vector3[0];
     public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 1f));
     public Gradient colorGradient { get; set; } = new Gradient();
@@ -107,6 +117,11 @@ public partial class ModLineRenderer : ModBehaviour
 public partial class ModSkinnedMeshRenderer : ModBehaviour
 {
     private Material[] tempMats;
+
+    private void Awake()
+    {
+        m_component = gameObject.AddComponent<Renderer>();
+    }
 
     public Material[] materials
     {
