@@ -132,7 +132,13 @@ public partial class ModSkinnedMeshRenderer : ModBehaviour
 
 public partial class ModParticleSystem : ModBehaviour
 {
+    [System.NonSerialized]
     private Component m_particleSystemRenderer;
+
+    private void Awake()
+    {
+        m_particleSystemRenderer = gameObject.AddComponent<Renderer>();
+    }
 }
 
 public enum PropCollisionType
