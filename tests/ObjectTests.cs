@@ -78,7 +78,7 @@ public class ObjectTests
     {
         using var h = TestHost.Start();
         h.OpenTestMod("MCP_Undo");
-        string box = Create(h, new { kind = "cube", name = "Box" });
+        string box = Create(h, new { kind = "cube", name = "Box", position = new[] { 0, 1, 0 } });
         h.Ok("set_transform", new { guid = box, position = new[] { 4, 0, 0 } });
         h.Ok("delete_object", new { guid = box });
 
@@ -88,6 +88,12 @@ public class ObjectTests
 
         h.Ok("undo");
         Assert.Equal(0.0, (double)h.Ok("get_object", new { guid = box })["transform"]["localPosition"]["x"]);
+
+        // The create itself is no undo step: the object keeps the name and position it was created with.
+        Assert.Equal(0, (int)h.Ok("undo")["undone"]);
+        JToken created = h.Ok("get_object", new { guid = box });
+        Assert.Equal("Box", (string)created["name"]);
+        Assert.Equal(1.0, (double)created["transform"]["localPosition"]["y"]);
     }
 
     // ---- rules the jobs rest on

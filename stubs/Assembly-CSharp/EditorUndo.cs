@@ -14,6 +14,7 @@ public partial class EditorUndo
     /// <summary>The snapshot of the selection as it was last recorded; pushed when the selection changes in place.</summary>
     public GameObjectUndoEvent lastGameobjectUndoEvent = new GameObjectUndoEvent(new GameObject[0], new byte[0]);
 
+    private bool m_selectionChanged;
     private int m_savedCount;
     private BaseUndoEvent m_savedTop;
 
@@ -65,18 +66,24 @@ public partial class EditorUndo
         m_savedTop = m_undoEventStack.Count > 0 ? m_undoEventStack.Peek() : null;
     }
 
-    /// <summary>The selection changed: take a fresh snapshot of it.</summary>
+    /// <summary>The selection changed: the editor's next frame takes a fresh snapshot of it.</summary>
     public void OnSelectionChanged()
     {
-        lastGameobjectUndoEvent = GetCurUndoEvent();
+        m_selectionChanged = true;
     }
 
     /// <summary>
-    /// Once a frame: when the selected objects no longer match the last snapshot, the snapshot
-    /// becomes an undo step and the current state the new snapshot.
+    /// Once a frame: a new selection gets a fresh snapshot; otherwise, when the selected objects no
+    /// longer match the last snapshot, the snapshot becomes an undo step and the current state the new snapshot.
     /// </summary>
     public void CheckForChanges()
     {
+        if (m_selectionChanged)
+        {
+            m_selectionChanged = false;
+            lastGameobjectUndoEvent = GetCurUndoEvent();
+            return;
+        }
         GameObjectUndoEvent last = lastGameobjectUndoEvent;
         GameObject[] objects = m_selection.SelectedObjects.ToArray();
         if (objects.Length == 0 || !SameObjects(objects, last.objects))
