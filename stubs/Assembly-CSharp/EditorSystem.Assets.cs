@@ -47,7 +47,25 @@ public partial class EditorSystem
     public ModAsset GetAssetWithGuid(SerializableGuid guid)
     {
         ModAsset asset = CurrentMod != null ? CurrentMod.Assets.GetAssetWithGuid(guid) : null;
-        return asset ?? WorkshopController.Instance.Assets.GetAssetWithGuid(guid);
+        return asset ?? WorkshopController.Instance.Assets.GetAssetWithGuid(guid) ?? ComponentAsset(guid);
+    }
+
+    /// <summary>A mod component of the scene or a prefab is itself an addressable asset under its own guid (a ModTransform's guid is its object's).</summary>
+    private ModAsset ComponentAsset(SerializableGuid guid)
+    {
+        foreach (Transform root in new[] { m_hierarchyRoot, m_prefabsRoot })
+        {
+            foreach (ModBehaviour mb in root != null ? root.GetComponentsInChildren<ModBehaviour>(true) : new ModBehaviour[0])
+            {
+                if (!(mb is ModTransform) && mb.guid.Equals(guid))
+                {
+                    var asset = new ModAsset { guid = guid, name = mb.name, assetTypeString = mb.GetType().FullName, assetLocation = AssetLocationGuid.Runtime };
+                    asset.SetUnityObject(mb);
+                    return asset;
+                }
+            }
+        }
+        return null;
     }
 
     /// <summary>

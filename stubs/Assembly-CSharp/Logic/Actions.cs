@@ -141,11 +141,6 @@ namespace ModSystem.Logic
             return new[] { true, false, false };
         }
 
-        protected override Type GetAcceptedTargetType()
-        {
-            return typeof(GameObject[]);
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Execute(ModEvent e)
         {

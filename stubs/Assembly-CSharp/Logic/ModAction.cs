@@ -210,7 +210,7 @@ namespace ModSystem.Logic
         /// <summary>The kind of object the explicit targets must be.</summary>
         protected virtual Type GetAcceptedTargetType()
         {
-            return typeof(Component);
+            return typeof(GameObject[]);
         }
 
         /// <summary>The targets this firing acts on.</summary>
