@@ -110,6 +110,9 @@ public class PlaytestTests
         Assert.Contains(entries, e => (string)e["type"] == "trigger_fired" && (string)e["trigger"] == "playerSettings.tickTrigger");
         Assert.Contains(entries, e => (string)e["type"] == "score_changed");
         Assert.Contains(entries, e => (string)e["type"] == "round_started");
+        // Players start at full health, and nothing in this mod hurts them.
+        Assert.All(entries.Where(e => (string)e["type"] == "player_added"), e => Assert.Equal(3, (int)e["health"]));
+        Assert.DoesNotContain(entries, e => (string)e["type"] == "health_changed");
 
         long last = (long)entries.Last()["id"];
         Assert.Empty((JArray)h.Ok("get_playtest_events", new { sinceId = last })["entries"]);

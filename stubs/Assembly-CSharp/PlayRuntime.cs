@@ -212,7 +212,7 @@ public partial class SimpleModController : MinigameController
             };
             p.UsingHealth = PlayerSettings.useHealth;
             p.MaxHealth = PlayerSettings.useHealth ? PlayerSettings.health : 1;
-            p.CurHealth = 0;
+            p.CurHealth = p.MaxHealth;
             players.Add(p);
         }
         State = MinigameControllerState.Intro;
