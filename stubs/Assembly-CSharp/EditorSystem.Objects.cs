@@ -148,7 +148,7 @@ public partial class EditorSystem
 
     private static string ScenePath(PummelMod mod)
     {
-        return Path.Combine(mod.GetModPath(), "Data", "MainScene.scene");
+        return mod.DataFile("MainScene.scene");
     }
 
     /// <summary>An empty scene: new roots, no selection, new undo managers.</summary>

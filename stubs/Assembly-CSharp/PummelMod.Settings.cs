@@ -2,7 +2,6 @@
 // lighting and screen effects (the mod's own Custom ones and the selected preset) and its preview image,
 // saved in Data/ModSettings.json, Lighting.json, PostProcessing.data and the minigame definition or map details.
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine.Rendering.PostProcessing;
 
 public partial class PummelMod
@@ -57,28 +56,32 @@ public partial class PummelMod
     /// <summary>Writes the settings, the lighting, the screen effects and the minigame definition or map details.</summary>
     internal void WriteSettings()
     {
-        if (m_modSettings != null) ModDataReaderWriter.SaveObjectToJson(SettingsFile("ModSettings.json"), m_modSettings);
-        if (DetailsFile() != null) ModDataReaderWriter.SaveObjectToJson(SettingsFile(DetailsFile()), Details());
-        ModDataReaderWriter.SaveObjectToJson(SettingsFile("Lighting.json"),
+        string detailsFile;
+        object details = Details(out detailsFile);
+        if (m_modSettings != null) ModDataReaderWriter.SaveObjectToJson(DataFile("ModSettings.json"), m_modSettings);
+        if (details != null) ModDataReaderWriter.SaveObjectToJson(DataFile(detailsFile), details);
+        ModDataReaderWriter.SaveObjectToJson(DataFile("Lighting.json"),
             new PresetFile<ModLightingSettings> { preset = m_lightingPreset, custom = CustomLighting });
-        ModDataReaderWriter.SaveObjectToJson(SettingsFile("PostProcessing.data"),
+        ModDataReaderWriter.SaveObjectToJson(DataFile("PostProcessing.data"),
             new PresetFile<List<PostProcessEffectSettings>> { preset = m_postProcessingPreset, custom = CustomPostProcess.GetPostProcessProfile().settings });
     }
 
     /// <summary>Reads back what <see cref="WriteSettings"/> wrote; a missing file leaves the defaults.</summary>
     internal void ReadSettings()
     {
-        if (m_modSettings != null) ModDataReaderWriter.PopulateObjectFromJson(SettingsFile("ModSettings.json"), m_modSettings);
-        if (DetailsFile() != null) ModDataReaderWriter.PopulateObjectFromJson(SettingsFile(DetailsFile()), Details());
+        string detailsFile;
+        object details = Details(out detailsFile);
+        if (m_modSettings != null) ModDataReaderWriter.PopulateObjectFromJson(DataFile("ModSettings.json"), m_modSettings);
+        if (details != null) ModDataReaderWriter.PopulateObjectFromJson(DataFile(detailsFile), details);
         PresetFile<ModLightingSettings> lightingFile;
-        if (ModDataReaderWriter.LoadObjectFromJson(SettingsFile("Lighting.json"), out lightingFile) == ModLoadResult.Success)
+        if (ModDataReaderWriter.LoadObjectFromJson(DataFile("Lighting.json"), out lightingFile) == ModLoadResult.Success)
         {
             if (lightingFile.custom != null) CustomLighting = lightingFile.custom;
             m_lightingPreset = lightingFile.preset ?? "Custom";
             lighting = ModLightingSettings.Presets.Find(p => p.PresetName == m_lightingPreset) ?? CustomLighting;
         }
         PresetFile<List<PostProcessEffectSettings>> effectsFile;
-        if (ModDataReaderWriter.LoadObjectFromJson(SettingsFile("PostProcessing.data"), out effectsFile) == ModLoadResult.Success)
+        if (ModDataReaderWriter.LoadObjectFromJson(DataFile("PostProcessing.data"), out effectsFile) == ModLoadResult.Success)
         {
             if (effectsFile.custom != null) CustomPostProcess.GetPostProcessProfile().settings = effectsFile.custom;
             m_postProcessingPreset = effectsFile.preset ?? "Custom";
@@ -86,21 +89,13 @@ public partial class PummelMod
         }
     }
 
-    private string SettingsFile(string name)
-    {
-        return Path.Combine(DataFolder, name);
-    }
-
-    private string DetailsFile()
-    {
-        return this is MinigameMod ? "MinigameDefinitionData.json" : this is BoardMod ? "MapDetails.json" : null;
-    }
-
-    private object Details()
+    /// <summary>What the mod list shows of the mod, with its file: the minigame definition or the map details; null for other mods.</summary>
+    private object Details(out string file)
     {
         var minigame = this as MinigameMod;
-        if (minigame != null) return minigame.GetMinigameDefinition();
         var board = this as BoardMod;
+        file = minigame != null ? "MinigameDefinitionData.json" : "MapDetails.json";
+        if (minigame != null) return minigame.GetMinigameDefinition();
         return board != null ? board.GetMapDetails() : null;
     }
 

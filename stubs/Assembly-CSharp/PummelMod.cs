@@ -41,6 +41,12 @@ public partial class PummelMod
         get { return Path.Combine(m_modRootDirectory, "Data"); }
     }
 
+    /// <summary>The file <paramref name="name"/> in the mod's Data folder.</summary>
+    internal string DataFile(string name)
+    {
+        return Path.Combine(DataFolder, name);
+    }
+
     internal string MetaDataPath
     {
         get { return Path.Combine(DataFolder, "Meta.json"); }
