@@ -76,7 +76,14 @@ public class ModTests
     {
         using var h = TestHost.Start();
         h.OpenTestMod("MCP_Save");
-        h.Ok("create_object", new { name = "Crate" });
+        string crate = (string)h.Ok("create_object", new { kind = "cube", name = "Crate" })["guid"];
+        string red = (string)h.Ok("create_material", new { name = "Red" })["asset"]["guid"];
+        h.Ok("set_property", new { guid = crate, component = "ModMeshRenderer", property = "materials", value = new[] { red } });
+        string brain = (string)h.Ok("create_object", new { name = "Brain" })["guid"];
+        string logic = (string)h.Ok("add_component", new { guid = brain, type = "Logic" })["component"]["guid"];
+        h.Ok("add_component", new { guid = brain, type = "Logic" });
+        h.Ok("add_trigger", new { guid = brain, component = logic, type = "Start" });
+        h.Ok("add_action", new { guid = brain, component = logic, trigger = "Triggers[0]", type = "Set Active", targetFlags = "Advanced", targets = new[] { crate } });
         h.Ok("set_mod_settings", new { section = "minigameSettings", values = new { roundCount = 4 } });
         Assert.True((bool)h.Ok("get_status")["hasUnsavedEdits"]);
         string meta = Path.Combine(ModsDir(h), "MCP_Save", "Data", "Meta.json");
@@ -90,6 +97,10 @@ public class ModTests
         h.OpenTestMod("MCP_Other");
         h.Ok("open_test_mod", new { name = "MCP_Save" });
         Assert.Equal("Crate", (string)h.Ok("get_hierarchy")["children"][0]["name"]);
+        JToken renderer = h.Ok("get_object", new { guid = crate })["components"].First(c => (string)c["type"] == "ModMeshRenderer");
+        Assert.Equal(red, (string)renderer["properties"]["materials"]["value"][0]["guid"]);
+        JToken graph = h.Ok("get_action_graph", new { guid = brain, component = logic });
+        Assert.Equal(crate, (string)graph[0]["actions"][0]["targets"][0]["objectGuid"]);
         Assert.Equal(4, (int)h.Ok("get_mod_settings", new { section = "minigameSettings" })["sections"]["minigameSettings"]["values"]["roundCount"]);
     }
 

@@ -103,10 +103,9 @@ public partial class EditorSystem
         }
     }
 
-    /// <summary>An empty scene with the objects of the mod's saved scene; a file that cannot be read leaves it empty.</summary>
+    /// <summary>The objects of the mod's saved scene in the empty scene; a file that cannot be read leaves it empty.</summary>
     partial void LoadObjects(PummelMod mod)
     {
-        ResetScene();
         string path = ScenePath(mod);
         if (!File.Exists(path))
         {
@@ -128,7 +127,10 @@ public partial class EditorSystem
         catch (Exception e)
         {
             Debug.LogError("Could not load the scene '" + path + "': " + e.Message);
-            ResetScene();
+            for (int i = m_hierarchyRoot.childCount - 1; i >= 0; i--)
+            {
+                Object.Destroy(m_hierarchyRoot.GetChild(i).gameObject);
+            }
         }
     }
 

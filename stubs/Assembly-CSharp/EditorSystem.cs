@@ -130,8 +130,10 @@ public partial class EditorSystem : MonoBehaviour
             m_currentMod = null;
             return;
         }
-        LoadObjects(mod);
+        // The scene's objects refer to the mod's assets, so those load first into the emptied scene.
+        ResetScene();
         LoadAssets(mod);
+        LoadObjects(mod);
         LoadSettings(mod);
         mod.IsLoaded = true;
         // A new mod's data files are written once it has loaded.

@@ -257,7 +257,7 @@ public partial class ModParticleSystem
     public bool freeformStretching { get; set; }
     public bool rotateWithStretchDirection { get; set; }
     public float normalDirection { get; set; }
-    public PummelMaterial material { get; set; }
+    public Material material { get; set; }
     public float sortMode { get; set; }
     public float sortingFudge { get; set; }
     public float minParticleSize { get; set; }
@@ -292,7 +292,7 @@ public partial class ModPrefabInstance
 public partial class ModProp
 {
     public float shadowCastingMode { get; set; }
-    public PummelMaterial[] customMaterials { get; set; } = new PummelMaterial[0];
+    public Material[] customMaterials { get; set; } = new Material[0];
 }
 
 public partial class ModSimpleAnimator

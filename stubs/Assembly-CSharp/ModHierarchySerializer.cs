@@ -81,7 +81,7 @@ public static partial class ModHierarchySerializer
 
     private static void WriteValue(BinaryWriter writer, object value, int depth)
     {
-        if (value == null || value is Delegate || depth > MaxDepth)
+        if (value == null || value is Delegate || depth > MaxDepth || (value is UnityEngine.Object dead && dead == null))
         {
             writer.Write((byte)0);
             return;
@@ -112,11 +112,10 @@ public static partial class ModHierarchySerializer
             writer.Write((byte)5);
             writer.Write(g.ToString());
         }
-        else if (value is UnityEngine.Object uo || value is ModAsset || value is Type)
+        else if (value is UnityEngine.Object || value is ModAsset || value is Type)
         {
-            // A reference to another object or asset is written as its identity.
             writer.Write((byte)6);
-            writer.Write(value is UnityEngine.Object u && u == null ? 0 : RuntimeHelpers.GetHashCode(value));
+            WriteReference(writer, value);
         }
         else if (value is IEnumerable items)
         {
@@ -140,6 +139,29 @@ public static partial class ModHierarchySerializer
             {
                 WriteValue(writer, f.GetValue(value), depth + 1);
             }
+        }
+    }
+
+    /// <summary>
+    /// A reference is written as what finds it again, with the referenced value's type: an object or component of
+    /// the tree by its mod guid (an object's is its ModTransform's), an asset or an engine object that an asset holds
+    /// by the asset's guid. Anything else is written as its identity, and loads as none.
+    /// </summary>
+    private static void WriteReference(BinaryWriter writer, object value)
+    {
+        GameObject go = value as GameObject ?? (value as Component)?.gameObject;
+        ModBehaviour owner = value as ModBehaviour ?? (go != null ? go.GetComponent<ModTransform>() : null);
+        ModAsset asset = value as ModAsset
+            ?? (owner == null && value is UnityEngine.Object uo ? WorkshopController.Instance.GetAssetWithObject(uo) : null);
+        writer.Write(owner != null || asset != null);
+        if (owner != null || asset != null)
+        {
+            writer.Write((owner != null ? owner.guid : asset.guid).ToString());
+            writer.Write(value.GetType().FullName);
+        }
+        else
+        {
+            writer.Write(RuntimeHelpers.GetHashCode(value));
         }
     }
 

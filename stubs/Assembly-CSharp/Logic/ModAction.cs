@@ -88,7 +88,7 @@ namespace ModSystem.Logic
 
     /// <summary>A reference to an asset or a scene object, kept with its guid.</summary>
     [Serializable]
-    public partial class ModAssetReference<T>
+    public partial class ModAssetReference<T> : IGuidReference
     {
         [SerializeField]
         private SerializableGuid m_assetGUID;
@@ -119,6 +119,21 @@ namespace ModSystem.Logic
             }
         }
 
+        /// <summary>After a load: the object (as its transform, or GameObject) or asset that the guid names.</summary>
+        void IGuidReference.Resolve(Func<SerializableGuid, object> find)
+        {
+            object found = find(m_assetGUID);
+            if (found is ModBehaviour mb)
+            {
+                found = typeof(T) == typeof(GameObject) ? (object)mb.gameObject : mb.transform;
+            }
+            else if (found is ModAsset asset && !(asset is T))
+            {
+                found = asset.unityObjectAddressable;
+            }
+            m_asset = found is T value ? value : default(T);
+        }
+
         private static SerializableGuid GuidOf(object value)
         {
             if (value is ModAsset asset) return asset.guid;
@@ -132,7 +147,9 @@ namespace ModSystem.Logic
                 ModTransform t = go.GetComponent<ModTransform>();
                 if (t != null) return t.guid;
             }
-            return SerializableGuid.Empty;
+            // An engine object that an asset holds (a texture) is kept by the asset's guid.
+            ModAsset held = value is UnityEngine.Object o && o != null ? WorkshopController.Instance.GetAssetWithObject(o) : null;
+            return held != null ? held.guid : SerializableGuid.Empty;
         }
     }
 
