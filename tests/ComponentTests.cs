@@ -154,6 +154,17 @@ public class ComponentTests
     }
 
     [Fact]
+    public void APrefabInstanceComponentNeedsAnObjectWithOnlyItsTransform()
+    {
+        var instance = new ComponentTypeInfo { FullName = "ModPrefabInstance", UiName = "Prefab Instance" };
+        ObjectFacts Facts(params string[] names) =>
+            new ObjectFacts { Components = names.Select(n => new ComponentFact { FullName = n }).ToList() };
+
+        Assert.False(ComponentRules.PerformChecks(instance, Facts("UnityEngine.RectTransform", "ModTransform"), false).Block);
+        Assert.True(ComponentRules.PerformChecks(instance, Facts("UnityEngine.RectTransform", "ModTransform", "ModLight"), false).Block);
+    }
+
+    [Fact]
     public void InspectorClampsMoveOnlyOutOfRangeNumbers()
     {
         var angle = new PNumber { Value = 500 };

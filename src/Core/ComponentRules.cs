@@ -144,10 +144,10 @@ namespace PummelPartyMcp.Core
                 if (type.FullName == "ModPrefabInstance")
                 {
                     // The object may only carry its transform components: two components with
-                    // a 'UnityEngine.Transform', or a 'UnityEngine.RectTransform' together with
-                    // a 'ModTransform'; anything else blocks.
+                    // a 'UnityEngine.Transform', or just a 'UnityEngine.RectTransform' and a
+                    // 'ModTransform'; anything else blocks.
                     if (!((objModCompFullNames.Count == 2 && objModCompFullNames.Contains("UnityEngine.Transform"))
-                        || (objModCompFullNames.Contains("UnityEngine.RectTransform") && objModCompFullNames.Contains("ModTransform"))))
+                        || (objModCompFullNames.Count == 2 && objModCompFullNames.Contains("UnityEngine.RectTransform") && objModCompFullNames.Contains("ModTransform"))))
                     {
                         localAlreadyHasComponentCheck = true;
                         localRuleFailReason = AddReason(localRuleFailReason, type.UiName + " component can only be added when the selected gameobject has no other components.");

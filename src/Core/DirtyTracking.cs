@@ -238,11 +238,14 @@ namespace PummelPartyMcp.Core
                 return;
             }
 
-            // A save for another mod adopts that mod as the tracked one.
+            // A save for another mod adopts that mod as the tracked one, with none of the
+            // previous mod's baseline or stacks.
             if (mod != m_mod)
             {
                 m_mod = mod;
+                m_haveBaseline = false;
                 m_lastPrefabs.Clear();
+                m_lastHierarchy = default;
             }
 
             m_pendingBaseline = false;

@@ -135,12 +135,12 @@ namespace PummelPartyMcp.Core
                 {
                     return; // already finished or cancelled by the poster
                 }
-                Result = result;
-                Error = error;
-                // Done is set only by the thread whose compare-exchange moves the item to
-                // Completed.
+                // Result, Error and Done are set only by the thread whose compare-exchange moves
+                // the item to Completed.
                 if (Interlocked.CompareExchange(ref m_state, Completed, s) == s)
                 {
+                    Result = result;
+                    Error = error;
                     Done.Set();
                 }
             }

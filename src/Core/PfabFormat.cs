@@ -55,8 +55,9 @@ namespace PummelPartyMcp.Core
                 len |= (x & 0x7F) << shift;
                 if ((x & 0x80) == 0)
                 {
+                    // A length that overflowed to a negative value is not the layout.
                     int offset = pos + len;
-                    return offset < b.Length ? offset : -1;
+                    return len >= 0 && offset < b.Length ? offset : -1;
                 }
                 shift += 7;
             }

@@ -372,11 +372,13 @@ namespace PummelPartyMcp.Core
                             // when its path fails the link check.
                             if (File.Exists(s.Path) && File.ReadAllBytes(s.Path).SequenceEqual(s.Bytes))
                                 continue; // back to the pre-write content
-                            // Only the write is refused for a path that fails the check, and that
-                            // refusal is reported.
+                            // Only the write is refused for a path that fails the check; that
+                            // refusal is reported and a safety copy is kept.
                             if (link != null)
                             {
-                                problems.Add("not restored (" + link + ")");
+                                string kept = s.Bytes != null ? PreserveSnapshot(job, s, o) : null;
+                                problems.Add("not restored (" + link + ")" + (kept != null
+                                    ? "; its content from before the write was kept in '" + kept + "' inside the mod folder" : ""));
                                 continue;
                             }
                             // Written through a temporary file and read back. Any mismatch throws

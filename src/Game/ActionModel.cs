@@ -46,7 +46,7 @@ internal static class ActionModel
         var t = ModReflectionSystem.GetType(mb.GetType());
         // The parsed guid is compared in its standard string form, so only guids that GuidOf
         // returns in that same form can match.
-        return string.Equals(filter, t.name, StringComparison.OrdinalIgnoreCase) || string.Equals(filter, t.uiName, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(filter, t?.name, StringComparison.OrdinalIgnoreCase) || string.Equals(filter, t?.uiName, StringComparison.OrdinalIgnoreCase)
             || (Guid.TryParse(filter, out var g) && g.ToString() == EditorAccess.GuidOf(mb));
     }
 

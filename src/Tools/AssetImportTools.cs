@@ -1009,6 +1009,7 @@ namespace PummelPartyMcp.Tools
                 catch (Exception ex) { cleanup.Add("could not remove: " + ex.Message); }
                 var report = AssetImportRules.Rollback(created);
                 cleanup.AddRange(report.Deleted.Select(d => "deleted " + d));
+                cleanup.AddRange(report.Problems);
                 throw new RpcException("INTERNAL", "creating the material failed (" + e.Message + "); cleaned up: " + (cleanup.Count == 0 ? "nothing" : String.Join("; ", cleanup.ToArray())));
             }
 
