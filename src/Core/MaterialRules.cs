@@ -479,7 +479,7 @@ namespace PummelPartyMcp.Core
                 default:
                     // Mode and Texture values are strings. A cleared texture is reported as JSON
                     // null.
-                    return value != null ? (JToken)new JValue((string)value) : JValue.CreateNull();
+                    return value != null ? new JValue((string)value) : JValue.CreateNull();
             }
         }
 

@@ -128,7 +128,7 @@ namespace PummelPartyMcp.Core
                 object result = tool.Invoke(ctx);
                 // A JToken result is used as is, and null becomes JSON null. Anything else goes
                 // through FromObject, which may throw and is then reported like a tool failure.
-                JToken data = result as JToken ?? (result == null ? (JToken)JValue.CreateNull() : JToken.FromObject(result));
+                JToken data = result as JToken ?? (result == null ? JValue.CreateNull() : JToken.FromObject(result));
                 envelope = new JObject { ["ok"] = true, ["result"] = data };
             }
             catch (Exception e)

@@ -121,7 +121,7 @@ namespace PummelPartyMcp.Core
                 // Int and Float values are held as doubles throughout, so an implied 5 becomes 5.0
                 // and ValuesEqual compares it numerically.
                 object coerced = target.Kind == SettingKind.Float || target.Kind == SettingKind.Int
-                    ? (object)Convert.ToDouble(implied, CultureInfo.InvariantCulture) : implied;
+                    ? Convert.ToDouble(implied, CultureInfo.InvariantCulture) : implied;
                 // A write that changes nothing is dropped, unless the target was assigned in this
                 // call, where the implied value must still replace it.
                 if (!assigned.ContainsKey(target) && ValuesEqual(target, coerced, state.Current(target))) continue;
@@ -363,7 +363,7 @@ namespace PummelPartyMcp.Core
         /// Int figures are reported as whole numbers.
         /// </summary>
         static JToken Num(ModSettingField f, double d) =>
-            f.Kind == SettingKind.Int ? (JToken)new JValue((long)Math.Round(d)) : new JValue(Clean(d));
+            f.Kind == SettingKind.Int ? new JValue((long)Math.Round(d)) : new JValue(Clean(d));
 
         /// <summary>Keep-it-on-screen clamp: the size in 0..2000, height = width for a
         /// circle shape, and the centre within +-(1000 - half the size).</summary>
@@ -409,7 +409,7 @@ namespace PummelPartyMcp.Core
             if (v is ParamValue pv)
                 return new JObject
                 {
-                    ["value"] = pv.Value == null ? (JToken)JValue.CreateNull() : ToJson(f, pv.Value),
+                    ["value"] = pv.Value == null ? JValue.CreateNull() : ToJson(f, pv.Value),
                     ["override"] = pv.Override ?? false,
                 };
             switch (v)
@@ -421,9 +421,9 @@ namespace PummelPartyMcp.Core
                 case AssetValue av:
                     if (av.Guid == null) return JValue.CreateNull();
                     // Descriptive Info, when present, is shown in place of the bare {guid}.
-                    return av.Info != null ? av.Info : (JToken)new JObject { ["guid"] = av.Guid };
+                    return av.Info != null ? av.Info : new JObject { ["guid"] = av.Guid };
                 case double d:
-                    return f.Kind == SettingKind.Int ? (JToken)new JValue((long)Math.Round(d)) : new JValue(Clean(d));
+                    return f.Kind == SettingKind.Int ? new JValue((long)Math.Round(d)) : new JValue(Clean(d));
                 case double[] vec:
                 {
                     // Keys are chosen by kind; any extra components are dropped, and a shorter
@@ -500,7 +500,7 @@ namespace PummelPartyMcp.Core
             if (f.Shown != null)
             {
                 // Null means the state could not decide visibility.
-                o["shown"] = shown.HasValue ? (JToken)new JValue(shown.Value) : JValue.CreateNull();
+                o["shown"] = shown.HasValue ? new JValue(shown.Value) : JValue.CreateNull();
                 o["shownWhen"] = f.Shown.Describe();
             }
 
@@ -594,7 +594,7 @@ namespace PummelPartyMcp.Core
                 try { v = state.Current(f); } catch (RpcException) { continue; }
                 // A null value is omitted, except for assets, where null means "no asset" and is
                 // shown.
-                if (v != null || f.Kind == SettingKind.Asset) o[f.Name] = v == null ? (JToken)JValue.CreateNull() : ToJson(f, v);
+                if (v != null || f.Kind == SettingKind.Asset) o[f.Name] = v == null ? JValue.CreateNull() : ToJson(f, v);
             }
             return o;
         }
@@ -628,7 +628,7 @@ namespace PummelPartyMcp.Core
                 var p = v as ParamValue;
                 if (p != null) v = p.Value;
                 // A missing value reads as Unknown, never as null.
-                return v ?? (object)InspectorRules.Unknown;
+                return v ?? InspectorRules.Unknown;
             }
             public bool? Derived(string name) => m_state.Derived(name);
         }
@@ -649,7 +649,7 @@ namespace PummelPartyMcp.Core
                 var v = f == null ? null : m_state.Current(f);
                 var p = v as ParamValue;
                 if (p != null) v = p.Value;
-                return v ?? (object)InspectorRules.Unknown;
+                return v ?? InspectorRules.Unknown;
             }
             public bool? Derived(string name) => m_state.Derived(name);
         }
