@@ -38,8 +38,8 @@ namespace PummelPartyMcp.Core
         /// <summary>
         /// The optional defaults match DefaultMaxAudioSeconds and DefaultMaxCompressedAudioMB.
         /// </summary>
-        public AssetLimits(int maxImportFileMB, int maxModAssetsMB, int maxAudioSeconds = 600,
-            int maxCompressedAudioMB = 15)
+        public AssetLimits(int maxImportFileMB, int maxModAssetsMB, int maxAudioSeconds = DefaultMaxAudioSeconds,
+            int maxCompressedAudioMB = DefaultMaxCompressedAudioMB)
         {
             // Zero or a negative value becomes 1 MB. The long factor makes the product 64-bit, so
             // 5000 MB gives 5,242,880,000 bytes instead of overflowing int. 50 MB gives 52,428,800

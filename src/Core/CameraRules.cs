@@ -166,7 +166,7 @@ namespace PummelPartyMcp.Core {
     }
 
     public static double ClampPitch(double pitch) {
-      return Math.Max(-90.0, Math.Min(MaxPitch, pitch));
+      return Math.Max(-MaxPitch, Math.Min(MaxPitch, pitch));
     }
 
     // Yaw is folded into [0, 360); adding 0 turns a negative zero into zero.

@@ -200,11 +200,11 @@ namespace PummelPartyMcp.Core
             {
                 return null;
             }
-            bool source = (flags & (1 << 0)) != 0;
-            bool receiver = (flags & (1 << 1)) != 0;
+            bool source = (flags & TargetBits.Source) != 0;
+            bool receiver = (flags & TargetBits.Receiver) != 0;
             // Advanced alone counts only when at least one target resolved: flags 4 with 0
             // resolved targets still warns.
-            bool advanced = (flags & (1 << 2)) != 0 && resolvedTargetCount > 0;
+            bool advanced = (flags & TargetBits.Advanced) != 0 && resolvedTargetCount > 0;
             if (source || receiver || advanced)
             {
                 return null;

@@ -264,7 +264,7 @@ namespace PummelPartyMcp.Core
                 throw RpcException.InvalidParams("'" + path + "': NaN/Infinity are not accepted");
             // This bound is float.MaxValue as a double. Values inside it are not rejected for lost
             // precision; they round when cast to float later. The Double kind skips this check.
-            if (single && Math.Abs(d) > 3.4028234663852886E+38)
+            if (single && Math.Abs(d) > float.MaxValue)
                 throw RpcException.InvalidParams("'" + path + "': "
                     + d.ToString(CultureInfo.InvariantCulture)
                     + " does not fit a 32-bit float");
