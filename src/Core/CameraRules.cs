@@ -188,8 +188,8 @@ namespace PummelPartyMcp.Core {
       // Negating dy makes a target below the camera give a positive pitch. From (0,10,0) to
       // (0,0,10): dy = -10, length ≈ 14.14, asin(0.707) gives 45. The clamp keeps rounding from
       // pushing asin outside [-1, 1].
-      double components = Math.Max(-1.0, Math.Min(1.0, -dy / length));
-      pitch = ClampPitch(Math.Asin(components) * 180.0 / Math.PI);
+      double sine = Math.Max(-1.0, Math.Min(1.0, -dy / length));
+      pitch = ClampPitch(Math.Asin(sine) * 180.0 / Math.PI);
       double horizontal = Math.Sqrt(dx * dx + dz * dz);
       // when the view is vertical (even by the smallest float margin) the horizontal direction is
       // numerically undefined; keep yaw 0 instead of letting atan2 amplify rounding noise

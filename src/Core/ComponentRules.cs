@@ -97,8 +97,8 @@ namespace PummelPartyMcp.Core
         /// whether adding is blocked and the reasons, one per line.</summary>
         public static (bool Block, string Reason) PerformChecks(ComponentTypeInfo type, ObjectFacts obj, bool editingPrefab)
         {
-            var localAlreadyHasComponentCheck = false;
-            var localRuleFailReason = "";
+            var block = false;
+            var reason = "";
 
             // A null type blocks with an empty reason. WhyNotAddable replaces an empty reason with
             // a generic one.
@@ -121,20 +121,20 @@ namespace PummelPartyMcp.Core
 
             if (!type.SupportsChildren && objHasChildren)
             {
-                localAlreadyHasComponentCheck = true;
-                localRuleFailReason = AddReason(localRuleFailReason, type.UiName + " component can only be added when the selected gameobject has no child gameobjects.");
+                block = true;
+                reason = AddReason(reason, type.UiName + " component can only be added when the selected gameobject has no child gameobjects.");
             }
             if (type.FullName == "ModBoardSpaceEvent" && !editingPrefab)
             {
-                localAlreadyHasComponentCheck = true;
-                localRuleFailReason = AddReason(localRuleFailReason, "The " + type.UiName + " component can only be used inside of a prefab to create a custom board space. It cannot be placed on a non-custom board space.");
+                block = true;
+                reason = AddReason(reason, "The " + type.UiName + " component can only be used inside of a prefab to create a custom board space. It cannot be placed on a non-custom board space.");
             }
             if (editingPrefab)
             {
                 if (type.FullName == "ModPrefabInstance" || type.FullName == "ModBoardSpace")
                 {
-                    localAlreadyHasComponentCheck = true;
-                    localRuleFailReason = AddReason(localRuleFailReason, type.UiName + " component can not be used inside a prefab.");
+                    block = true;
+                    reason = AddReason(reason, type.UiName + " component can not be used inside a prefab.");
                 }
             }
             if (obj != null)
@@ -149,8 +149,8 @@ namespace PummelPartyMcp.Core
                     if (!((objModCompFullNames.Count == 2 && objModCompFullNames.Contains("UnityEngine.Transform"))
                         || (objModCompFullNames.Count == 2 && objModCompFullNames.Contains("UnityEngine.RectTransform") && objModCompFullNames.Contains("ModTransform"))))
                     {
-                        localAlreadyHasComponentCheck = true;
-                        localRuleFailReason = AddReason(localRuleFailReason, type.UiName + " component can only be added when the selected gameobject has no other components.");
+                        block = true;
+                        reason = AddReason(reason, type.UiName + " component can only be added when the selected gameobject has no other components.");
                     }
                 }
                 else
@@ -159,8 +159,8 @@ namespace PummelPartyMcp.Core
                     // reported.
                     if (type.DisallowMultiple && objModCompFullNames.Contains(type.FullName))
                     {
-                        localAlreadyHasComponentCheck = true;
-                        localRuleFailReason = AddReason(localRuleFailReason, "Gameobjects can only support a single " + type.UiName + " component.");
+                        block = true;
+                        reason = AddReason(reason, "Gameobjects can only support a single " + type.UiName + " component.");
                     }
                     else if (!type.SupportsChildren)
                     {
@@ -169,8 +169,8 @@ namespace PummelPartyMcp.Core
                         foreach (var componentType in types)
                             if (componentType.FullName != type.FullName)
                             {
-                                localAlreadyHasComponentCheck = true;
-                                localRuleFailReason = AddReason(localRuleFailReason, type.UiName + " cannot be added to a gameobject containing a " + componentType.UiName + " component.");
+                                block = true;
+                                reason = AddReason(reason, type.UiName + " cannot be added to a gameobject containing a " + componentType.UiName + " component.");
                             }
                     }
                     // Independent of the checks above. A type already on the object also trips
@@ -179,8 +179,8 @@ namespace PummelPartyMcp.Core
                     {
                         if (objModCompBaseFullNames.Contains(type.BaseTypeFullName ?? ""))
                         {
-                            localAlreadyHasComponentCheck = true;
-                            localRuleFailReason = AddReason(localRuleFailReason, "Another component on the selected object(s) conflicts with the " + type.UiName + " component. Cannot add multiple components with " + type.BaseTypeFullName + " base.");
+                            block = true;
+                            reason = AddReason(reason, "Another component on the selected object(s) conflicts with the " + type.UiName + " component. Cannot add multiple components with " + type.BaseTypeFullName + " base.");
                         }
                     }
                 }
@@ -188,17 +188,17 @@ namespace PummelPartyMcp.Core
                 // applies to every object.
                 if (type.FullName == "ModMover" && objModCompFullNames.Contains("ModSimpleAnimator"))
                 {
-                    localAlreadyHasComponentCheck = true;
-                    localRuleFailReason = AddReason(localRuleFailReason, "A " + type.UiName + " component cannot be added to a gameobject that contains a Simple Animator component.");
+                    block = true;
+                    reason = AddReason(reason, "A " + type.UiName + " component cannot be added to a gameobject that contains a Simple Animator component.");
                 }
                 else if (type.FullName == "ModSimpleAnimator" && objModCompFullNames.Contains("ModMover"))
                 {
-                    localAlreadyHasComponentCheck = true;
-                    localRuleFailReason = AddReason(localRuleFailReason, "A " + type.UiName + " component cannot be added to a gameobject that contains a Mover component.");
+                    block = true;
+                    reason = AddReason(reason, "A " + type.UiName + " component cannot be added to a gameobject that contains a Mover component.");
                 }
             }
             // Every rule that fires adds its line, and any one of them blocks.
-            return (localAlreadyHasComponentCheck, localRuleFailReason);
+            return (block, reason);
         }
 
         /// <summary>The whole add gate for one object: why the component can not be added

@@ -74,9 +74,8 @@ namespace PummelPartyMcp.Core
             {
                 return "target flags must be a combination of Source, Receiver, Advanced";
             }
-            // 'shown' holds the number of hidden toggles, so 2 or more leaves at most one toggle
-            // visible.
-            int shown = hidden.Count(b => b);
+            // Two or more hidden toggles leave at most one toggle visible.
+            int hiddenCount = hidden.Count(b => b);
             for (int i = 0; i < 3; i++)
             {
                 // A requested hidden bit is rejected before the single-toggle rule. The caller's
@@ -89,7 +88,7 @@ namespace PummelPartyMcp.Core
             }
             // Example: with Source and Advanced hidden, the visible mask is 2 and current 3, so
             // only 2 is accepted. With everything hidden, only 0 is accepted.
-            if (shown >= 2 && requested != (current & VisibleMask(hidden)))
+            if (hiddenCount >= 2 && requested != (current & VisibleMask(hidden)))
             {
                 return "the Action Editor shows the only remaining target toggle disabled for this action/trigger, " +
                        "so the target flags cannot be changed (current: " + TargetBits.Format(current) + ")";
