@@ -593,7 +593,7 @@ namespace PummelPartyMcp.Core
 
         public static void ResetFileOps()
         {
-            ReplaceOp = (s1, s2) => File.Replace(s1, s2, null);
+            ReplaceOp = (temp, path) => File.Replace(temp, path, null);
             CopyOp = File.Copy;
             MoveOp = File.Move;
         }
