@@ -6,8 +6,8 @@ namespace PummelPartyMcp.Core
 {
     /// <summary>
     /// Playtest mode (editor + play mode): the mod's current score, time, round
-    /// and status, PLUS a recording of what happened while the mod runs
-    /// (SPEC-editor-playtest-events) — "what happened first!". One feed serves
+    /// and status, PLUS a recording of what happened while the mod runs —
+    /// "what happened first!". One feed serves
     /// both surfaces: a playtest sessions.jsonl record is the feed's final
     /// <c>get_playtest_report</c>, and an editor-play sessions.jsonl record
     /// carries the final events.jsonl tail.
@@ -254,7 +254,7 @@ namespace PummelPartyMcp.Core
 
         /// <summary>
         /// Attribute an event to the newest stm* action of the matching kind
-        /// (damage/death → attack/ability, score → action): the §4 causal
+        /// (damage/death → attack/ability, score → action): the causal
         /// record — "FIRE → the mod attacked, sentence damage followed".
         /// </summary>
         private void Cause(JObject d, int kind, int frame, int attacker, bool damaging)
@@ -325,7 +325,7 @@ namespace PummelPartyMcp.Core
             if (playerId >= 0) Add("turn_started", nowUtc, playerId, playerName, new JObject { ["turn"] = turn });
         }
 
-        // ---- logic-key recording (§10: every player request exactly once) ----
+        // ---- logic-key recording (every player request exactly once) ----
 
         /// <summary>
         /// Edge-trigger query for a STM_MoveLogic key: the first press per ~1 s

@@ -6,12 +6,12 @@ using Newtonsoft.Json.Linq;
 namespace PummelPartyMcp.Core
 {
     /// <summary>
-    /// Save-state protection for the playtest path (SPEC-prefab-save-protection
-    /// §4): before the pipeline's first editor-thread job of a start_playtest,
+    /// Save-state protection for the playtest path:
+    /// before the pipeline's first editor-thread job of a start_playtest,
     /// snapshot each prefab's content bytes and its per-entry focus names; at
     /// the flow's terminal editor-thread completion read every snapshot once
     /// from the real file and compare via PrefabWriteGuard
-    /// (CHANGE_PROTOCOL_VERSION 8 — the END-POINT check, not the per-save one
+    /// (the END-POINT check, not the per-save one
     /// add/update_asset already runs, which a second save after a repair can
     /// pass while the first broken file survives). Host-side mock in
     /// Tests.Core.FakePrefabSave. Created on the editor thread; Prepare and
@@ -60,16 +60,15 @@ namespace PummelPartyMcp.Core
 
     // ---------------------------------------------------------------------
     // Save-protection seam + flow engine that move the pre-host start_playtest
-    // / stop_playtest sequences off the dispatcher thread (SPEC-main-thread-
-    // editor-tools §7.3).
+    // / stop_playtest sequences off the dispatcher thread.
     // ---------------------------------------------------------------------
 
     /// <summary>
-    /// What start_playtest's central save does (SPEC-main-thread-editor-tools
-    /// §7.3): before the editor's save, SNAPSHOT each prefab the mod's
+    /// What start_playtest's central save does:
+    /// before the editor's save, SNAPSHOT each prefab the mod's
     /// prefabUsages reference — the bytes under the system id (entries with
     /// NO difficulty setting) and the bytes under the mod id (EVERY entry,
-    /// difficulty-specific ones included; §2) plus each entry's AI focus
+    /// difficulty-specific ones included) plus each entry's AI focus
     /// name — and read each file back ONCE after the editor's save + load,
     /// comparing via PrefabWriteGuard; a prefab whose file is corrupt is
     /// RESTORED to the snapshot (or its malformed bundle removed; the broken
@@ -85,8 +84,8 @@ namespace PummelPartyMcp.Core
     }
 
     /// <summary>
-    /// The dispatcher state machine for the playtest start/stop calls
-    /// (SPEC-main-thread-editor-tools §7.5). This mirrors the deleted editor
+    /// The dispatcher state machine for the playtest start/stop calls.
+    /// This mirrors the deleted editor
     /// host's waits: wait for play mode, wait for the editor to return to the
     /// edit scene and stop the mod's playtest scene — and it commits the
     /// editor's Enter/Stop call only after the pipeline atomically commits time
@@ -192,7 +191,7 @@ namespace PummelPartyMcp.Core
 
         private bool BeginStart()
         {
-            // SPEC-prefab-save-protection §4: snapshot BEFORE EnterPlayMode —
+            // Snapshot BEFORE EnterPlayMode —
             // once the editor thread executes the enter, the dispatcher is
             // free to write prefab files outside our control.
             if (SaveProtection != null) SaveProtection.Prepare();
@@ -206,7 +205,7 @@ namespace PummelPartyMcp.Core
             // The editor's save and load happen INSIDE EnterPlayMode on this
             // thread — finish save protection BEFORE reporting the entry
             // status, so a bad file never enters play mode silently
-            // (SPEC-prefab-save-protection §4 end-point check).
+            // (the end-point check).
             m_saveReport = SaveProtection != null ? SaveProtection.Verify() : null;
             // A failed save check is reported before any Play error or state check.
             if (m_saveReport != null && !m_saveReport.Ok) return Fail(SaveFailure(enterError));
@@ -230,11 +229,7 @@ namespace PummelPartyMcp.Core
         /// save: …; nothing could be restored" on the frame where precheck and
         /// recovery both fail — a stale-but-valid playtest_copy_ prefab may
         /// still remain at the OUTSIDE_MOD_GAME_PATH-exempt path, and the tool
-        /// reports no playtestScenePath
-        /// (SPEC-prefab-save-protection §4; major finding 2 retired the old
-        /// "but the editor may enter play mode with the broken file" state
-        /// text, which claimed exactly the outcome that
-        /// no-save-while-scene-loaded recovery prevents). If the editor is
+        /// reports no playtestScenePath. If the editor is
         /// already in an entering/play-mode state (a load exception can lie
         /// about whether the playtest scene started playing), the error says
         /// so plainly instead of repeating the über-message as if only the
@@ -301,7 +296,7 @@ namespace PummelPartyMcp.Core
             // Cancellation is honoured only before commit; after it, the flow runs to its own
             // deadlines so the editor change is always reported.
             if (!m_committed && m_completion.IsCancelled) return Fail(Cancelled());
-            // Never drive the editor toolbar of another mod (../SPEC-mod-management §7.5).
+            // Never drive the editor toolbar of another mod.
             RpcException sameMod = m_host.CheckSameMod();
             if (sameMod != null)
                 return Fail(m_committed
@@ -336,7 +331,7 @@ namespace PummelPartyMcp.Core
                     // The wait is capped so there is margin like the other
                     // waits have: a full StopBudget ceiling left Commit's
                     // budget+ReplyMargin check a negative margin and the other
-                    // waits a zero one (SPEC-main-thread-editor-tools §7.5).
+                    // waits a zero one.
                     TimeSpan giveUp = EnterWaitBeforeStop - (m_clock() - m_phaseStart);
                     TimeSpan margin = m_completion.Remaining - StopBudget;
                     if (margin < giveUp) giveUp = margin;
@@ -355,7 +350,7 @@ namespace PummelPartyMcp.Core
                     // restoring earlier undoes the editor's own work in the
                     // playtest scene, and the next entry's isOn = true text
                     // edit then hits the rebuilt entry and re-enters play
-                    // mode (see ../SPEC-editor-interop §7.3).
+                    // mode.
                     if (WaitOver(m_completion.Remaining - ReplyMargin))
                         return Fail(new RpcException("TIMEOUT", m_committed
                             ? $"the Stop sequence was sent, but the editor did not return to edit mode within {Elapsed().TotalSeconds:0} s (state {state}); check get_status"
@@ -366,7 +361,7 @@ namespace PummelPartyMcp.Core
             }
         }
 
-        // Non-blocking phase clock (SPEC-main-thread-editor-tools §7.5).
+        // Non-blocking phase clock.
         private static bool WaitOver(TimeSpan remainingBudget) { return remainingBudget <= TimeSpan.Zero; }
         private void Commit(TimeSpan needed, string what)
         {
