@@ -494,8 +494,7 @@ namespace PummelPartyMcp.Core
                     // wins, so a derived field hides a base one of the same name.
                     for (var c = t; c != null; c = c.BaseType)
                     {
-                        var f = c.GetField(m.Name, BindingFlags.Public | BindingFlags.NonPublic
-                                                   | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                        var f = c.GetField(m.Name, Declared);
                         if (f == null) continue;
                         // Type.ToString formats generics with a backtick and brackets and nested
                         // types with '+'. Expected type strings must be written that way, for
@@ -509,8 +508,7 @@ namespace PummelPartyMcp.Core
                 case "property":
                     for (var c = t; c != null; c = c.BaseType)
                     {
-                        var prop = c.GetProperty(m.Name, BindingFlags.Public | BindingFlags.NonPublic
-                                                         | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                        var prop = c.GetProperty(m.Name, Declared);
                         if (prop == null) continue;
                         var getter = prop.GetGetMethod(true);
                         // Static-ness is taken from the getter alone, so a property without any
@@ -522,8 +520,7 @@ namespace PummelPartyMcp.Core
                 case "method":
                     for (var c = t; c != null; c = c.BaseType)
                     {
-                        foreach (var mi in c.GetMethods(BindingFlags.Public | BindingFlags.NonPublic
-                                     | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
+                        foreach (var mi in c.GetMethods(Declared)
                                      .Where(x => x.Name == m.Name))
                         {
                             // Parameter types are compared in order by their ToString form; a
@@ -551,11 +548,9 @@ namespace PummelPartyMcp.Core
                     // declares either one wins.
                     for (var c = t; c != null; c = c.BaseType)
                     {
-                        var fd = c.GetField(m.Name, BindingFlags.Public | BindingFlags.NonPublic
-                                                    | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                        var fd = c.GetField(m.Name, Declared);
                         if (fd != null) { actual = fd.FieldType; break; }
-                        var pr = c.GetProperty(m.Name, BindingFlags.Public | BindingFlags.NonPublic
-                                                       | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                        var pr = c.GetProperty(m.Name, Declared);
                         if (pr != null) { actual = pr.PropertyType; break; }
                     }
                     if (actual == null) return "field or property not found";
@@ -584,8 +579,7 @@ namespace PummelPartyMcp.Core
                     double parse(object o) => System.Convert.ToDouble(o, CultureInfo.InvariantCulture);
                     for (var c = t; c != null; c = c.BaseType)
                     {
-                        var fd = c.GetField(m.Name, BindingFlags.Public | BindingFlags.NonPublic
-                                                    | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
+                        var fd = c.GetField(m.Name, Declared);
                         if (fd == null) continue;
                         foreach (var ad in System.Reflection.CustomAttributeData.GetCustomAttributes(fd))
                         {
