@@ -59,8 +59,7 @@ namespace PummelPartyMcp.Core
             {
                 // Clamping runs in section order, and a circle-aware rect reads the controlling
                 // shape from the planned values.
-                var clamped = ApplyLimits(field, assigned[field], requested[field], ctx, state, plan.Clamped);
-                assigned[field] = clamped;
+                assigned[field] = ApplyLimits(field, assigned[field], requested[field], ctx, state, plan.Clamped);
             }
 
             // a field the editor does not show in the planned state is refused
