@@ -395,8 +395,8 @@ namespace PummelPartyMcp.Tools
                 Type elementType = ActionModel.AcceptedTargetType(ta);
                 var arr = (JArray)targetsTok;
                 // Caps the size of one target list per call.
-                if (arr.Count > 1024)
-                    throw RpcException.InvalidParams(string.Format("'targets': more than {0} elements", 1024));
+                if (arr.Count > ValueParser.MaxArrayLength)
+                    throw RpcException.InvalidParams(string.Format("'targets': more than {0} elements", ValueParser.MaxArrayLength));
                 var comps = new Component[arr.Count];
                 for (int i = 0; i < arr.Count; i++)
                 {

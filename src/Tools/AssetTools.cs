@@ -20,7 +20,7 @@ namespace PummelPartyMcp.Tools
                     string typeFilter = ctx.GetString("type", false);
                     bool includeBuiltIn = ctx.GetBool("includeBuiltIn", false);  // stock is OFF by default
                     string search = ctx.GetString("search", false);
-                    int limit = ctx.GetInt("limit", 100, 1, 500);
+                    int limit = ctx.GetInt("limit", AssetListing.DefaultLimit, 1, AssetListing.MaxLimit);
                     int offset = ctx.GetInt("offset", 0, 0, int.MaxValue);
                     string locFilter = ctx.GetString("location", false);  // "project" | "linked" | "internal"
 

@@ -320,7 +320,7 @@ namespace PummelPartyMcp.Tools
                         new JObject
                         {
                              ["guid"] = args.Guid,
-                             ["component"] = mb != null ? (JToken)ComponentReader.Read(mb, rt, new ValueConverter(mod, true, 8)) : null,
+                             ["component"] = mb != null ? (JToken)ComponentReader.Read(mb, rt, new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth)) : null,
                          },
                         ed,
                         report,
@@ -514,7 +514,7 @@ namespace PummelPartyMcp.Tools
                          // If the component is gone by the time the result is built, nothing is
                          // read back. Each echoed entry is then looked up in an empty object.
                          JObject read = comp != null
-                             ? (JObject)ComponentReader.Read(comp, rt, new ValueConverter(mod, true, 8))["properties"]
+                             ? (JObject)ComponentReader.Read(comp, rt, new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth))["properties"]
                              : new JObject();
                          JObject off = new JObject();
                          JArray adjusted = new JArray();

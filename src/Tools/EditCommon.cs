@@ -94,7 +94,7 @@ namespace PummelPartyMcp.Tools
         /// <summary>The wire-shape copy of an object's local transform, for the undo snapshot.</summary>
         public static JObject TransformJson(PummelMod mod, Transform t)
         {
-            var conv = new ValueConverter(mod, true, 8);
+            var conv = new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth);
             return new JObject
             {
                 ["localPosition"] = conv.Convert(t.localPosition),

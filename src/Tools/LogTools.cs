@@ -92,7 +92,7 @@ namespace PummelPartyMcp.Tools
                 // Stacks are kept only for errors, asserts and exceptions, and are cut to 4000
                 // characters.
                 if (!string.IsNullOrEmpty(stack) && type != LogType.Log && type != LogType.Warning)
-                    entry["stack"] = stack.Length > 4000 ? stack.Substring(0, 4000) : stack;
+                    entry["stack"] = stack.Length > LogRingBuffer.MaxStackLength ? stack.Substring(0, LogRingBuffer.MaxStackLength) : stack;
                 arr.Add(entry);
             }
             return arr;

@@ -42,7 +42,7 @@ namespace PummelPartyMcp.Tools
             // An object directly under the root gets no parent here, so parentGuid is null for
             // top-level objects.
             var parentItem = t.parent != null && t.parent != root ? t.parent.GetComponent<ModTransform>() : null;
-            var converter = new ValueConverter(mod, true, 8);
+            var converter = new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth);
 
             var components = new JArray();
             foreach (var behaviour in EditorAccess.ModComponents(go))

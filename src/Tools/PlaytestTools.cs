@@ -218,7 +218,7 @@ namespace PummelPartyMcp.Tools
             var playerChoice = args.Players ?? PlaytestAccess.PlayerChoice(toolbar);
             if (playerChoice < 0 || playerChoice >= PlaytestOptions.Labels.Length)
             {
-                playerChoice = 2;
+                playerChoice = PlaytestOptions.DefaultChoice;
             }
 
             var aiOnly = args.AiOnly ?? PlaytestAccess.AiOnly(toolbar);

@@ -107,8 +107,8 @@ namespace PummelPartyMcp.Tools
                 throw RpcException.InvalidParams(
                     "'values' must be an object {field: value, ...} with at least one field");
             // Caps the size of one call. Beyond that, no field is looked at before refusing.
-            if (values.Count > 128)
-                throw RpcException.InvalidParams("'values' has more than 128 fields");
+            if (values.Count > SettingsEngine.MaxFields)
+                throw RpcException.InvalidParams("'values' has more than " + SettingsEngine.MaxFields + " fields");
             return new SetArgs { Section = section, Values = values };
         }
 
