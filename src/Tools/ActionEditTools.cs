@@ -330,7 +330,7 @@ namespace PummelPartyMcp.Tools
             }
             o["trigger"] = r.Address.Trigger;
             if (r.IsNested)
-                o["path"] = new JArray(r.Address.Path.Select(s => (JObject)new JObject { ["action"] = s.Action, ["choice"] = s.Choice }));
+                o["path"] = new JArray(r.Address.Path.Select(s => new JObject { ["action"] = s.Action, ["choice"] = s.Choice }));
             return o;
         }
 

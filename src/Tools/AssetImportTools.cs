@@ -408,7 +408,7 @@ namespace PummelPartyMcp.Tools
                 ClassName = a.GetType().Name,
                 FilePath = external != null ? external.filePath : null,
                 AssetsFolder = assetsFull,
-                IsOpenPrefab = ed.CurrentPrefab != null && ed.CurrentPrefab == (ModAsset)a,
+                IsOpenPrefab = ed.CurrentPrefab != null && ed.CurrentPrefab == a,
                 IsSelectedAndDirty = external != null && selection.IsSelected(external) && selection.IsSelectedAssetDirty(),
             };
             var prop = a as PummelProp;

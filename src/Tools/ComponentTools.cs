@@ -320,7 +320,7 @@ namespace PummelPartyMcp.Tools
                         new JObject
                         {
                              ["guid"] = args.Guid,
-                             ["component"] = mb != null ? (JToken)ComponentReader.Read(mb, rt, new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth)) : null,
+                             ["component"] = mb != null ? ComponentReader.Read(mb, rt, new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth)) : null,
                          },
                         ed,
                         report,

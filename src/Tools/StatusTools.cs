@@ -57,7 +57,7 @@ namespace PummelPartyMcp.Tools
                     ["active"] = pb.Active,
                     ["complete"] = pb.Complete,
                     ["patchedCount"] = pb.PatchedCount,
-                    ["missing"] = new JArray((object[])pb.Missing.ToArray()),
+                    ["missing"] = new JArray(pb.Missing.ToArray()),
                 };
                 var aw = registry.WriteQueue.ActiveName;
                 var ageActive = registry.WriteQueue.ActiveAge;
