@@ -234,10 +234,10 @@ namespace PummelPartyMcp.Tools
                 // Re-resolve at write time because the editor can change between the call and this
                 // callback; Fresh refuses before any write.
                 ResolvedTrigger r = Fresh(c);
-                var nullConv = new ValueConverter(c.Mod, false, 12);
+                var conv = new ValueConverter(c.Mod, false, 12);
                 // Player-settings triggers have no scene object for the snapshot to cover, so
                 // their JSON form is captured before the write and compared afterwards.
-                JToken playerBefore = settings ? nullConv.Trigger(r.Trigger, 0) : null;
+                JToken playerBefore = settings ? conv.Trigger(r.Trigger, 0) : null;
                 services.Observe();
                 Func<JObject> build = apply(r);
                 // model-only writes (player settings) are not covered by the snapshot: they report changed when the trigger's value changed

@@ -218,7 +218,7 @@ namespace PummelPartyMcp.Tools
             string modTypeName = mod.ModType.ToString();
 
             ObjectFacts context = null;
-            string selectionNone = null;
+            string contextNote = null;
             // Without a guid, context stays null and the rules judge each type without any target
             // object.
             if (guid != null)
@@ -228,7 +228,7 @@ namespace PummelPartyMcp.Tools
                     throw RpcException.NotFound("no object with guid " + guid);
                 context = Facts(target.gameObject);
                 if (!EditContext.IsEditable(ed, target.transform))
-                    selectionNone = $"'{target.name}' is not in the current editing context";
+                    contextNote = $"'{target.name}' is not in the current editing context";
             }
 
             JArray list = new JArray();
@@ -237,7 +237,7 @@ namespace PummelPartyMcp.Tools
                 ModReflectedType rt = ModReflectionSystem.GetType(i);
                 // A reason from the rules takes precedence over the editing-context note. The note
                 // marks a type as not addable only when the rules allow it.
-                string reason = ComponentRules.WhyNotAddable(Info(rt), context, modTypeName, editingPrefab) ?? selectionNone;
+                string reason = ComponentRules.WhyNotAddable(Info(rt), context, modTypeName, editingPrefab) ?? contextNote;
                 JObject entry = new JObject
                 {
                      ["type"] = rt.name,
@@ -516,11 +516,11 @@ namespace PummelPartyMcp.Tools
                          JObject read = comp != null
                              ? (JObject)ComponentReader.Read(comp, rt, new ValueConverter(mod, true, ValueConverter.DefaultMaxDepth))["properties"]
                              : new JObject();
-                         JObject off = new JObject();
+                         JObject echoed = new JObject();
                          JArray adjusted = new JArray();
                          foreach (PreparedValue pv in prepared)
                          {
-                             off[pv.Name] = read[pv.Name]; // echoed as the component reads it back
+                             echoed[pv.Name] = read[pv.Name]; // echoed as the component reads it back
                              if (pv.InspectorClamped)
                                  adjusted.Add(pv.Name);
                          }
@@ -533,7 +533,7 @@ namespace PummelPartyMcp.Tools
                                      ["type"] = rt.name,
                                      ["guid"] = EditorAccess.GuidOf(comp),
                                  },
-                                 ["applied"] = off,
+                                 ["applied"] = echoed,
                                  ["inspectorClamped"] = adjusted,
                              },
                             ed,

@@ -347,13 +347,13 @@ namespace PummelPartyMcp.Tools
             // Either value may be null when unreadable. It is sent as a JSON null rather than
             // guessed.
             bool? isDirty = EditorAccess.IsDirty(editor);
-            bool? who = s_services?.HasUnsavedEdits(editor);
+            bool? hasUnsaved = s_services?.HasUnsavedEdits(editor);
             inv.Complete(new JObject
             {
                 ["saved"] = true,
                 ["name"] = EditorAccess.ModName(pm),
                 ["isDirty"] = isDirty.HasValue ? (JToken)new JValue(isDirty.Value) : JValue.CreateNull(),
-                ["hasUnsavedEdits"] = who.HasValue ? (JToken)new JValue(who.Value) : JValue.CreateNull(),
+                ["hasUnsavedEdits"] = hasUnsaved.HasValue ? (JToken)new JValue(hasUnsaved.Value) : JValue.CreateNull(),
                 ["prefabsVerified"] = outcomes.Count,
             });
         }

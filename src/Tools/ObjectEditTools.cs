@@ -297,7 +297,7 @@ namespace PummelPartyMcp.Tools
             // When nothing leaked, the original error code and message are passed through
             // unchanged.
             if (escaped.Count == 0) return new RpcException(code, reason);
-            string paths = string.Join(", ", escaped.Select(g => "'" + g.name + "'").ToArray());
+            string names = string.Join(", ", escaped.Select(g => "'" + g.name + "'").ToArray());
             string cleanup;
             try
             {
@@ -305,7 +305,7 @@ namespace PummelPartyMcp.Tools
                 // Unity's Object.Destroy only takes effect at the end of the frame.
                 ed.GetSelectionManager().DeselectAllObjectsAndGizmos();
                 foreach (var g in escaped) UnityEngine.Object.Destroy(g);
-                cleanup = "the partly created object (" + paths
+                cleanup = "the partly created object (" + names
                           + ") was removed again; nothing was created";
             }
             catch (Exception cleanupError)

@@ -96,11 +96,11 @@ namespace PummelPartyMcp.Tools
                 source = EditContext.RequireEditable(r.Ed, args.FromObject, "source object");
                 // Inactive children count too, so a nested prefab instance or board space anywhere
                 // in the subtree is caught.
-                var oops = PrefabSourceRules.Check(source.GetComponentsInChildren<ModPrefabInstance>(true).Length,
+                var sourceProblem = PrefabSourceRules.Check(source.GetComponentsInChildren<ModPrefabInstance>(true).Length,
                     source.GetComponentsInChildren<ModBoardSpace>(true).Length);
-                if (oops != null)
+                if (sourceProblem != null)
                 {
-                    throw RpcException.InvalidParams("'" + source.name + "': " + oops);
+                    throw RpcException.InvalidParams("'" + source.name + "': " + sourceProblem);
                 }
 
                 bool complete;
@@ -109,8 +109,8 @@ namespace PummelPartyMcp.Tools
                 if (refuse != null) throw RpcException.InvalidParams(refuse);
                 // This is checked after the reference refusal. A subtree with a refused reference
                 // is reported as such, even when the scan was also incomplete.
-                var scanOops = PrefabSourceRules.RefusalForIncompleteScan(complete);
-                if (scanOops != null) throw new RpcException("INVALID_STATE", "'" + source.name + "': " + scanOops);
+                var scanProblem = PrefabSourceRules.RefusalForIncompleteScan(complete);
+                if (scanProblem != null) throw new RpcException("INVALID_STATE", "'" + source.name + "': " + scanProblem);
 
                 try
                 {

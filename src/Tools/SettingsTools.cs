@@ -308,7 +308,7 @@ namespace PummelPartyMcp.Tools
                     " (settings have no undo; previous values: " + previous.ToString(Formatting.None) + ")");
             }
 
-            var applied2 = new JObject();
+            var appliedValues = new JObject();
             foreach (var a in plan.Assignments)
             {
                 var field = a.Field;
@@ -319,12 +319,12 @@ namespace PummelPartyMcp.Tools
                     ["value"] = now == null ? JValue.CreateNull() : SettingsEngine.ToJson(field, now)
                 };
                 if (a.Implied) item["implied"] = true;
-                applied2[field.Name] = item;
+                appliedValues[field.Name] = item;
             }
             var result = new JObject
             {
                 ["section"] = section.Name,
-                ["applied"] = applied2,
+                ["applied"] = appliedValues,
                 ["previous"] = previous,
                 ["clamped"] = new JArray(plan.Clamped.Select(c => (JToken)new JObject
                 {
@@ -356,11 +356,11 @@ namespace PummelPartyMcp.Tools
                 : plan.Assignments.FirstOrDefault(a => ReferenceEquals(a.Field, preset));
             // There are warnings only when this call assigns the section's preset.
             if (presetAssignment == null) return warnings;
-            var typed = (string)presetAssignment.Value;
-            var behaviour = host.Current(preset) as string;
+            var requestedPreset = (string)presetAssignment.Value;
+            var currentPreset = host.Current(preset) as string;
             // Custom effects are counted only for screenEffects. Other sections pass 0.
             var customCount = section.Name == "screenEffects" ? host.CustomEffectCount() : 0;
-            warnings.AddRange(SettingsRules.PresetWarnings(section.Name, typed, behaviour, customCount));
+            warnings.AddRange(SettingsRules.PresetWarnings(section.Name, requestedPreset, currentPreset, customCount));
             return warnings;
         }
 
