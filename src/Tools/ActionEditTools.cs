@@ -234,10 +234,10 @@ namespace PummelPartyMcp.Tools
                 // Re-resolve at write time because the editor can change between the call and this
                 // callback; Fresh refuses before any write.
                 ResolvedTrigger r = Fresh(c);
-                var nullConv = new ValueConverter(c.Mod, false, 12);
+                var conv = new ValueConverter(c.Mod, false, 12);
                 // Player-settings triggers have no scene object for the snapshot to cover, so
                 // their JSON form is captured before the write and compared afterwards.
-                JToken playerBefore = settings ? nullConv.Trigger(r.Trigger, 0) : null;
+                JToken playerBefore = settings ? conv.Trigger(r.Trigger, 0) : null;
                 services.Observe();
                 Func<JObject> build = apply(r);
                 // model-only writes (player settings) are not covered by the snapshot: they report changed when the trigger's value changed
@@ -330,7 +330,7 @@ namespace PummelPartyMcp.Tools
             }
             o["trigger"] = r.Address.Trigger;
             if (r.IsNested)
-                o["path"] = new JArray(r.Address.Path.Select(s => (JObject)new JObject { ["action"] = s.Action, ["choice"] = s.Choice }));
+                o["path"] = new JArray(r.Address.Path.Select(s => new JObject { ["action"] = s.Action, ["choice"] = s.Choice }));
             return o;
         }
 
@@ -395,8 +395,8 @@ namespace PummelPartyMcp.Tools
                 Type elementType = ActionModel.AcceptedTargetType(ta);
                 var arr = (JArray)targetsTok;
                 // Caps the size of one target list per call.
-                if (arr.Count > 1024)
-                    throw RpcException.InvalidParams(string.Format("'targets': more than {0} elements", 1024));
+                if (arr.Count > ValueParser.MaxArrayLength)
+                    throw RpcException.InvalidParams(string.Format("'targets': more than {0} elements", ValueParser.MaxArrayLength));
                 var comps = new Component[arr.Count];
                 for (int i = 0; i < arr.Count; i++)
                 {
