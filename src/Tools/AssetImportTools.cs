@@ -1080,7 +1080,7 @@ namespace PummelPartyMcp.Tools
                 foreach (var a in plan.Assignments)
                 {
                     var old = access.Get(a.Prop.Key);
-                    previous[a.Prop.Key] = old == null ? (JToken)JValue.CreateNull() : MaterialRules.ToJson(a.Prop, old);
+                    previous[a.Prop.Key] = old == null ? JValue.CreateNull() : MaterialRules.ToJson(a.Prop, old);
                 }
             // The old shader's name is read before SetShader so that the note can name the shader
             // it replaced.

@@ -77,7 +77,7 @@ namespace PummelPartyMcp.Tools
         public static JToken Nullable(int? v)
         {
             // A null value becomes an explicit JSON null, so the field is always present.
-            return v.HasValue ? (JToken)new JValue((long)v.Value) : JValue.CreateNull();
+            return v.HasValue ? new JValue((long)v.Value) : JValue.CreateNull();
         }
 
         public static string ParentGuid(EditorSystem ed, Transform t)

@@ -352,8 +352,8 @@ namespace PummelPartyMcp.Tools
             {
                 ["saved"] = true,
                 ["name"] = EditorAccess.ModName(pm),
-                ["isDirty"] = isDirty.HasValue ? (JToken)new JValue(isDirty.Value) : JValue.CreateNull(),
-                ["hasUnsavedEdits"] = hasUnsaved.HasValue ? (JToken)new JValue(hasUnsaved.Value) : JValue.CreateNull(),
+                ["isDirty"] = isDirty.HasValue ? new JValue(isDirty.Value) : JValue.CreateNull(),
+                ["hasUnsavedEdits"] = hasUnsaved.HasValue ? new JValue(hasUnsaved.Value) : JValue.CreateNull(),
                 ["prefabsVerified"] = outcomes.Count,
             });
         }

@@ -332,7 +332,7 @@ namespace PummelPartyMcp.Tools
                 {
                     double? playSeconds = clock.PlaySeconds(DateTime.UtcNow);
                     // null when the clock has no play time to measure.
-                    result["playedSeconds"] = playSeconds.HasValue ? (JToken)new JValue(playSeconds.Value) : JValue.CreateNull();
+                    result["playedSeconds"] = playSeconds.HasValue ? new JValue(playSeconds.Value) : JValue.CreateNull();
                     result["secondsToEditMode"] = Math.Round(outcome.Elapsed.TotalSeconds, 1);
                 }
                 result["note"] = outcome.AlreadyStopped
@@ -374,7 +374,7 @@ namespace PummelPartyMcp.Tools
                 json["playModeSince"] = Iso(clock.PlayModeSince);
                 json["endedAt"] = Iso(clock.EndedAt);
                 var seconds = clock.PlaySeconds(now);
-                json["playSeconds"] = seconds.HasValue ? (JToken)new JValue(seconds.Value) : JValue.CreateNull();
+                json["playSeconds"] = seconds.HasValue ? new JValue(seconds.Value) : JValue.CreateNull();
                 // StartedByPlugin counts only when a start has been recorded.
                 json["startedByPlugin"] = clock.StartedAt.HasValue && clock.StartedByPlugin;
             }
@@ -410,7 +410,7 @@ namespace PummelPartyMcp.Tools
                 json["lastEventId"] = feed.LastEventId;
                 // Cast to long for the JSON value. The value is null while the feed does not know
                 // the count.
-                json["alivePlayers"] = alive.HasValue ? (JToken)new JValue((long)alive.Value) : JValue.CreateNull();
+                json["alivePlayers"] = alive.HasValue ? new JValue((long)alive.Value) : JValue.CreateNull();
             }
 
             // Live fields are added last, so they replace any same-named key written above.
@@ -429,7 +429,7 @@ namespace PummelPartyMcp.Tools
         {
             // "Z" is appended without converting, so the value must already be UTC. Millisecond
             // precision, invariant culture.
-            return t.HasValue ? (JToken)new JValue(t.Value.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)) : JValue.CreateNull();
+            return t.HasValue ? new JValue(t.Value.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture)) : JValue.CreateNull();
         }
 
         private sealed class StartArgs

@@ -329,8 +329,8 @@ namespace PummelPartyMcp.Tools
                 ["clamped"] = new JArray(plan.Clamped.Select(c => (JToken)new JObject
                 {
                     ["field"] = c.Field, ["requested"] = c.Requested, ["applied"] = c.Applied,
-                    ["min"] = c.Min.HasValue ? (JToken)new JValue(c.Min.Value) : JValue.CreateNull(),
-                    ["max"] = c.Max.HasValue ? (JToken)new JValue(c.Max.Value) : JValue.CreateNull(),
+                    ["min"] = c.Min.HasValue ? new JValue(c.Min.Value) : JValue.CreateNull(),
+                    ["max"] = c.Max.HasValue ? new JValue(c.Max.Value) : JValue.CreateNull(),
                     ["reason"] = c.Reason
                 }).ToArray()),
                 ["implied"] = new JArray(plan.Implied.Select(a => (JToken)new JObject
