@@ -120,8 +120,8 @@ namespace PummelPartyMcp.Core {
             // References can only reach steps that are already recorded. A failed or not-yet-run
             // id throws inside ResultOf, and the step fails without starting.
             resolved = Placeholders.Resolve(step.Params, ResultOf);
-          } catch (RpcException ref_err) {
-            Record(step, false, null, ref_err);
+          } catch (RpcException refError) {
+            Record(step, false, null, refError);
             if (m_plan.StopOnError) return Finish(m_next < m_plan.Steps.Count ? "stepFailed" : null);
             continue;
           }

@@ -21,7 +21,7 @@ namespace PummelPartyMcp.Core
 
     /// <summary>
     /// What the host must do in response to an event. The lifecycle is a pure state machine;
-    /// <c>Plugin.cs</c> performs arming, disarming and arming failure and reports the outcome
+    /// <c>PummelPartyMcpPlugin</c> performs arming, disarming and arming failure and reports the outcome
     /// back through <see cref="EditorLifecycle.Armed(bool, bool, TimeSpan, DateTime)"/>,
     /// <see cref="EditorLifecycle.ArmAborted(bool, TimeSpan, DateTime)"/> or
     /// <see cref="EditorLifecycle.Disarmed(bool)"/>.
@@ -43,7 +43,7 @@ namespace PummelPartyMcp.Core
     }
 
     /// <summary>
-    /// The lifecycle decision logic, pure of system time and the host game. Plugin.cs
+    /// The lifecycle decision logic, pure of system time and the host game. PummelPartyMcpPlugin
     /// owns the Update loop: it detects events (scene loads, the Mod Editor visibility signals,
     /// work drain) and performs the actions the machine returns.
     /// </summary>
