@@ -18,8 +18,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityLogType = UnityEngine.LogType;
-using SysPath = System.IO.Path;
-using UPath = UnityEngine.Application;
 
 namespace PummelPartyMcp
 {
@@ -50,7 +48,7 @@ namespace PummelPartyMcp
         {
             // A read failure gives a null game version, and the startup log and the version gate
             // then see null.
-            try { return UPath.version; } catch (Exception) { return null; }
+            try { return Application.version; } catch (Exception) { return null; }
         }
 
         private PluginConfig m_config;
@@ -120,7 +118,7 @@ namespace PummelPartyMcp
             m_info = new PluginRuntimeInfo
             {
                 GameVersion = ReadGameVersion(),
-                UnityVersion = UPath.unityVersion,
+                UnityVersion = Application.unityVersion,
                 SessionId = Guid.NewGuid().ToString("N"),
             };
 
@@ -515,7 +513,7 @@ namespace PummelPartyMcp
         {
             // The token file sits in the BepInEx config folder and is loaded again on every arm.
             // The created flag only changes the log line.
-            var tokenPath = SysPath.Combine(Paths.ConfigPath, "PummelPartyMcp.token");
+            var tokenPath = Path.Combine(Paths.ConfigPath, "PummelPartyMcp.token");
             string token;
             try
             {
