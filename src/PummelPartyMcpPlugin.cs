@@ -475,7 +475,7 @@ namespace PummelPartyMcp
         /// </summary>
         private void RemoveLeftoverHooks()
         {
-            foreach (var id in new[] { "com.pummelpartymcp.plugin.savewatch", "com.pummelpartymcp.plugin.modswitchguard", "com.pummelpartymcp.plugin.playtesthooks" })
+            foreach (var id in new[] { SaveWatch.HarmonyId, ModSwitchGuard.HarmonyId, PlaytestHooks.HarmonyId })
             {
                 var result = PatchRemoval.Remove(id);
                 // A log line is written only when something was removed or something is still
@@ -493,9 +493,9 @@ namespace PummelPartyMcp
             {
                 PublishBlocker.Configure(m_log, message => UnityEngine.Debug.LogWarning(message));
                 var targets = PublishBlockTargets.Build(typeof(EditorSystem).Assembly);
-                var harmony = new Harmony("com.pummelpartymcp.plugin.publishblock");
+                var harmony = new Harmony(PublishBlocker.HarmonyId);
                 var status = PublishBlocker.Apply(harmony, targets);
-                return new PublishBlockMonitor(status, targets, "com.pummelpartymcp.plugin.publishblock", m_log);
+                return new PublishBlockMonitor(status, targets, PublishBlocker.HarmonyId, m_log);
             }
             catch (Exception e)
             {
@@ -503,7 +503,7 @@ namespace PummelPartyMcp
                 // Here it reports the installer error as missing.
                 var failed = new PublishBlockStatus(false, false, 0,
                     new[] { "installer failed: " + e.GetType().Name + ": " + e.Message });
-                return new PublishBlockMonitor(failed, null, "com.pummelpartymcp.plugin.publishblock", m_log);
+                return new PublishBlockMonitor(failed, null, PublishBlocker.HarmonyId, m_log);
             }
         }
 
@@ -640,7 +640,7 @@ namespace PummelPartyMcp
             {
                 var saveCurrentMod = typeof(EditorSystem).GetMethod("SaveCurrentMod",
                     BindingFlags.Instance | BindingFlags.Public, null, new[] { typeof(bool) }, null);
-                var failure = SaveWatch.Install(new Harmony("com.pummelpartymcp.plugin.savewatch"), saveCurrentMod);
+                var failure = SaveWatch.Install(new Harmony(SaveWatch.HarmonyId), saveCurrentMod);
                 if (failure != null)
                 {
                     Logger.LogWarning("Save watch not installed (" + failure + "); unsaved-edit tracking falls back to the editor's dirty flag.");
@@ -682,7 +682,7 @@ namespace PummelPartyMcp
                 ModSwitchGuard.Log = m_log;
                 // the guard's warnings also go to Unity's own log
                 ModSwitchGuard.ExtraSink = message => UnityEngine.Debug.LogWarning(message);
-                var failure = ModSwitchGuard.Install(new Harmony("com.pummelpartymcp.plugin.modswitchguard"),
+                var failure = ModSwitchGuard.Install(new Harmony(ModSwitchGuard.HarmonyId),
                     new MethodBase[] { openMod, createOnLoad, createNewMod, deleteModResult, deleteModResultOnLoad },
                     setCurrentMod, onDisable);
                 if (failure != null)
@@ -700,7 +700,7 @@ namespace PummelPartyMcp
         {
             try
             {
-                var failures = PlaytestHooks.Install(new Harmony("com.pummelpartymcp.plugin.playtesthooks"));
+                var failures = PlaytestHooks.Install(new Harmony(PlaytestHooks.HarmonyId));
                 // Problems from a partial install are logged, but the counts in the arm summary
                 // still show what did install.
                 if (failures.Count > 0)
