@@ -222,8 +222,8 @@ namespace PummelPartyMcp.Hooks
             {
                 // The prefix argument names a private static method of this class by string.
                 // Renaming one of those methods means changing the string passed in Install.
-                MethodInfo post = typeof(ModSwitchGuard).GetMethod(prefix, BindingFlags.Static | BindingFlags.NonPublic);
-                harmony.Patch(target, prefix: new HarmonyMethod(post));
+                MethodInfo prefixMethod = typeof(ModSwitchGuard).GetMethod(prefix, BindingFlags.Static | BindingFlags.NonPublic);
+                harmony.Patch(target, prefix: new HarmonyMethod(prefixMethod));
             }
             catch (Exception e) { problems.Add(target.Name + ": " + e.GetType().Name + ": " + e.Message); }
         }
