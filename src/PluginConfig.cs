@@ -113,10 +113,10 @@ namespace PummelPartyMcp
         {
             try
             {
-                DateTime now = LastWrite();
+                DateTime lastWrite = LastWrite();
                 // This is an equality test, not a newer-than test, so any change of timestamp
                 // triggers a reload. That includes a file restored with an older time.
-                if (now == m_lastWriteUtc)
+                if (lastWrite == m_lastWriteUtc)
                 {
                     return;
                 }
