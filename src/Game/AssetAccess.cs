@@ -243,7 +243,7 @@ namespace PummelPartyMcp.Game
         {
             var result = new RefResult();
             string guid = target.guid.ToString();
-            var conv = new ValueConverter(mod, false, 8);
+            var conv = new ValueConverter(mod, false, ValueConverter.DefaultMaxDepth);
 
             // Scene objects AND the mod's own prefab library, so an asset referenced only
             // in a prefab is not reported unused.

@@ -97,7 +97,7 @@ namespace PummelPartyMcp.Game
             // root must not be null.
             incomplete = false;
             List<SubtreeReference> found = new List<SubtreeReference>();
-            ValueConverter refs = new ValueConverter(mod, false, 8);
+            ValueConverter refs = new ValueConverter(mod, false, ValueConverter.DefaultMaxDepth);
             // Every GUID in the tree is collected first, so FindObjectRefs sees the full set
             // whatever order components are read in.
             HashSet<string> localGuids = new HashSet<string>();

@@ -44,7 +44,7 @@ namespace PummelPartyMcp.Game
         {
             m_ed = ed;
             m_mod = mod;
-            m_conv = new ValueConverter(mod, false, 8);
+            m_conv = new ValueConverter(mod, false, ValueConverter.DefaultMaxDepth);
         }
 
         public PummelMod Mod
