@@ -25,7 +25,7 @@ namespace PummelPartyMcp.Game
             Poller = poller;
             // A null log is replaced, so no member needs a null check.
             Log = log ?? NullPluginLog.Instance;
-            Feed = new PlaytestFeed(500, PlaytestStateReader.StateName);
+            Feed = new PlaytestFeed(PlaytestFeed.DefaultCapacity, PlaytestStateReader.StateName);
             // This is a static hook target: the most recently constructed instance receives the
             // recorded logic.
             PlaytestLogicRecorder.Feed = Feed;

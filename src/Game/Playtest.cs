@@ -441,10 +441,10 @@ namespace PummelPartyMcp.Game
                 case ModSystem.Logic.ModActionType.Spectate:
                 case ModSystem.Logic.ModActionType.ShowMessage:
                 case ModSystem.Logic.ModActionType.CreateMinimap:
-                    return 1;
+                    return PlaytestFeed.KindHealth;
                 case ModSystem.Logic.ModActionType.DropItem:
                 case ModSystem.Logic.ModActionType.PlaySound:
-                    return 2;
+                    return PlaytestFeed.KindScore;
                 default:
                     return 0;
             }
