@@ -33,10 +33,10 @@ namespace PummelPartyMcp.Game
             var name = ValueConverter.FriendlyTypeName(t);
             if (t == typeof(bool)) { return ValueTypeDesc.Simple(ValueKind.Bool, name); }
             // Integer bounds are held as decimal so every range, up to ulong.MaxValue, is exact.
-            if (t == typeof(byte)) { return ValueTypeDesc.Integer(name, decimal.Zero, 255); }
-            if (t == typeof(sbyte)) { return ValueTypeDesc.Integer(name, -128, 127); }
-            if (t == typeof(short)) { return ValueTypeDesc.Integer(name, -32768, 32767); }
-            if (t == typeof(ushort)) { return ValueTypeDesc.Integer(name, decimal.Zero, 65535); }
+            if (t == typeof(byte)) { return ValueTypeDesc.Integer(name, decimal.Zero, byte.MaxValue); }
+            if (t == typeof(sbyte)) { return ValueTypeDesc.Integer(name, sbyte.MinValue, sbyte.MaxValue); }
+            if (t == typeof(short)) { return ValueTypeDesc.Integer(name, short.MinValue, short.MaxValue); }
+            if (t == typeof(ushort)) { return ValueTypeDesc.Integer(name, decimal.Zero, ushort.MaxValue); }
             if (t == typeof(int)) { return ValueTypeDesc.Integer(name, int.MinValue, int.MaxValue); }
             if (t == typeof(uint)) { return ValueTypeDesc.Integer(name, decimal.Zero, uint.MaxValue); }
             if (t == typeof(long)) { return ValueTypeDesc.Integer(name, long.MinValue, long.MaxValue); }
