@@ -224,7 +224,7 @@ namespace PummelPartyMcp.Game
                 // patch still has min, max and valueType to start from.
                 ComplexValue current = ReadComplex(f.GetValue(owner) ?? Activator.CreateInstance(t), integer);
                 ComplexValue merged = ComplexValues.Merge(current, patch,
-                    (ComplexClamp)(rule != null ? (int)rule.Complex : 0),
+                    rule != null ? rule.Complex : ComplexClamp.None,
                     path, plan.Clamped);
                 // plan.Final keeps the merged result so that CrossChecks and callers see the value
                 // that will be written.

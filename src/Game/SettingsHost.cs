@@ -931,7 +931,7 @@ namespace PummelPartyMcp.Game
             {
                 ModPostProcessSettings asset = name == "Custom"
                     ? m_mod.CustomPostProcess
-                    : (ModPostProcessSettings)FindPreset((System.Collections.IList)presets.Objects, false, name);
+                    : (ModPostProcessSettings)FindPreset(presets.Objects, false, name);
                 if (asset == null)
                 {
                     throw RpcException.Internal("no screen-effects object for preset '" + name + "'; nothing was changed");
