@@ -44,7 +44,7 @@ namespace PummelPartyMcp.Game
         {
             m_ed = ed;
             m_mod = mod;
-            m_conv = new ValueConverter(mod, false, 8);
+            m_conv = new ValueConverter(mod, false, ValueConverter.DefaultMaxDepth);
         }
 
         public PummelMod Mod
@@ -931,7 +931,7 @@ namespace PummelPartyMcp.Game
             {
                 ModPostProcessSettings asset = name == "Custom"
                     ? m_mod.CustomPostProcess
-                    : (ModPostProcessSettings)FindPreset((System.Collections.IList)presets.Objects, false, name);
+                    : (ModPostProcessSettings)FindPreset(presets.Objects, false, name);
                 if (asset == null)
                 {
                     throw RpcException.Internal("no screen-effects object for preset '" + name + "'; nothing was changed");
