@@ -23,11 +23,11 @@ namespace PummelPartyMcp.Core
     /// </summary>
     public static class AssetImportRules
     {
-        private const int MaxNameLength = 64;
-        private const int MaxTextureSide = 8192;
-        private const int MaxObjVertexLines = 500000;
-        private const int MaxObjFaceLines = 1000000;
-        private const int MaxNumberedDuplicates = 20;
+        internal const int MaxNameLength = 64;
+        internal const int MaxTextureSide = 8192;
+        internal const int MaxObjVertexLines = 500000;
+        internal const int MaxObjFaceLines = 1000000;
+        internal const int MaxNumberedDuplicates = 20;
 
         /// <summary>Lower case, with the dot.</summary>
         public static readonly string[] AllowedExtensions = { ".png", ".jpg", ".jpeg", ".obj", ".wav", ".mp3", ".ogg" };

@@ -435,12 +435,12 @@ namespace PummelPartyMcp.Tools
                 ["limits"] = LimitsJson(limits),
                 ["caps"] = new JObject
                 {
-                    ["maxNameLength"] = 64,
+                    ["maxNameLength"] = AssetImportRules.MaxNameLength,
                     ["nameCharacters"] = "A-Z a-z 0-9 space _ . ( ) -",
-                    ["maxTextureSidePixels"] = 8192,
-                    ["maxObjVertexLines"] = 500000, // vertices + normals + uvs
-                    ["maxObjFaceLines"] = 1000000, // ... and faces + points + lines
-                    ["maxNumberedDuplicates"] = 20,
+                    ["maxTextureSidePixels"] = AssetImportRules.MaxTextureSide,
+                    ["maxObjVertexLines"] = AssetImportRules.MaxObjVertexLines, // vertices + normals + uvs
+                    ["maxObjFaceLines"] = AssetImportRules.MaxObjFaceLines, // ... and faces + points + lines
+                    ["maxNumberedDuplicates"] = AssetImportRules.MaxNumberedDuplicates,
                 },
                 ["sources"] = "absolute local paths only (X:\\...); UNC/network/device paths are refused in this version; the source is only read (never moved, changed, locked or deleted)",
                 ["noOverwrite"] = "an existing name gets ' (n)' appended; nothing is ever overwritten",
