@@ -163,7 +163,7 @@ namespace PummelPartyMcp.Game
             {
                 // This write is added before any field write, so the upgrade always runs first
                 // when the plan is applied.
-                MethodInfo upgrade = ownerType.GetMethod("UpdateVersion", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                MethodInfo upgrade = ownerType.GetMethod("UpdateVersion", Inst);
                 if (upgrade != null)
                     plan.Writes.Add(new ParamWrite { Name = "(version upgrade)", Apply = () => upgrade.Invoke(owner, null) });
             }
@@ -338,7 +338,7 @@ namespace PummelPartyMcp.Game
                         throw RpcException.InvalidParams("'" + path + "." + p.Name
                             + "': not editable in the Action Editor (editable: "
                             + string.Join(", ", rule.Subfields) + ")");
-                    FieldInfo sub = t.GetField(p.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    FieldInfo sub = t.GetField(p.Name, Inst)
                         ?? throw RpcException.Internal(GameReflection.MissingMessage(t, p.Name));
                     var subRule = ActionParamRules.Get(cls, f.Name + "." + p.Name);
                     object sv = BuildPlain(sub.FieldType, p.Value, subRule, path + "." + p.Name, refs, plan);
@@ -671,7 +671,7 @@ namespace PummelPartyMcp.Game
                 && plan.Final.ContainsKey("m_showCloseButton"))
             {
                 var method = typeof(ModSystem.Logic.BoardPopupAction).GetMethod("HasACostlessChoice",
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    Inst);
                 // The popup is read as it stands before any of the plan's writes run. If the
                 // method is not found, the check is skipped.
                 if (method != null && !(bool)method.Invoke(popup, null))
